@@ -7,68 +7,8 @@ using System.IO;
 
 namespace RenteLor {
     public static partial class AiFloat {
-        private static readonly object _lock = new object();
-        private static readonly List<string> _pending = new List<string>();
-        private static double _w = 424, _h = 300, _scale = 1;
-        private static ManualResetEventSlim _snapEvt = new ManualResetEventSlim(true);
-        private static readonly object _snapLock = new object();
 
-        private static string Box(double l,double b,double r,double t){
-            // Formats a box as "l,b-r,t" with one decimal, for log lines only.
-            return l.ToString("F1")+","+b.ToString("F1")+"-"+r.ToString("F1")+","+t.ToString("F1");
-        }
 
-        private static string MakeDataUrl(string pngPath) {
-            return MakeJpegDataUrl(pngPath, 1600, 90L);
-        }
-        private static string MakeJpegDataUrl(string pngPath, int maxPx, long quality)
-        {
-            using (var img = System.Drawing.Image.FromFile(pngPath))
-            {
-                int w = img.Width, h = img.Height;
-                // The scale factor is capped at 1, so images are only shrunk, never enlarged. For
-                // example, 3200x1000 at maxPx 1600 gives scale 0.5 and an output of 1600x500.
-                // Math.Max(1, …) guards against zero dimensions.
-                double scale = Math.Min(1.0, Math.Min(maxPx / (double)Math.Max(1, w), maxPx / (double)Math.Max(1, h)));
-                int nw = Math.Max(1, (int)Math.Round(w * scale));
-                int nh = Math.Max(1, (int)Math.Round(h * scale));
-                System.Drawing.Imaging.ImageCodecInfo codec = null;
-                foreach (var c in System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders())
-                {
-                    if (c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid)
-                    {
-                        codec = c;
-                        break;
-                    }
-                }
-                using (var bmp = new System.Drawing.Bitmap(nw, nh))
-                {
-                    using (var g = System.Drawing.Graphics.FromImage(bmp))
-                    {
-                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                        g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                        g.DrawImage(img, 0, 0, nw, nh);
-                    }
-                    using (var ms = new MemoryStream())
-                    {
-                        // If no JPEG encoder is registered, the default JPEG save is used and the
-                        // quality argument is ignored.
-                        if (codec != null)
-                        {
-                            using (var ep = new System.Drawing.Imaging.EncoderParameters(1))
-                            {
-                                ep.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
-                                bmp.Save(ms, codec, ep);
-                            }
-                        }
-                        else bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        return "data:image/jpeg;base64," + Convert.ToBase64String(ms.ToArray());
-                    }
-                }
-            }
-        }
-
-        private static readonly object _loaderLock = new object();
         private static async void InitWebAsync(string userData)
         {
             // 必须在 Dispatcher 线程建 Environment（修 InvalidCast）

@@ -1,6 +1,6 @@
 /*
  * Two panel tool actions each read the host's active document through dynamic calls, require a
- * selection via Cdr.SelOrThrow, and return the ToolMsg result with a "copy" entry that holds text
+ * selection via SelOrThrow, and return the ToolMsg result with a "copy" entry that holds text
  * for the clipboard. Problems reach the panel as thrown exceptions carrying user-facing text.
  */
 using System;
@@ -29,7 +29,7 @@ namespace RenteLor
         {
             dynamic doc = Cdr.A.ActiveDocument;
             if (doc == null) throw new Exception("没有打开的文档");
-            Cdr.SelOrThrow(doc);
+            SelOrThrow(doc);
             string stem = "";
             // The name comes from the full path's stem, then from the document name, then from a
             // fixed default, so an unsaved document still gets a file name.
@@ -65,7 +65,7 @@ namespace RenteLor
         {
             dynamic doc = Cdr.A.ActiveDocument;
             if (doc == null) throw new Exception("没有打开的文档");
-            dynamic sel = Cdr.SelOrThrow(doc);
+            dynamic sel = SelOrThrow(doc);
             // Only the first 100 items are summed, so a larger selection reports a partial total.
             // Items are indexed from 1 through n inclusive.
             int n = Math.Min((int)sel.Count, 100);   // 限制上限，防止大选区拖死主程序

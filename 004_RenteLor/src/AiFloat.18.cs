@@ -301,7 +301,15 @@ namespace RenteLor
             {
                 int id = wParam.ToInt32();
                 // Ids are one-based, so id 3 runs HK_TOOLS[2]; other ids leave handled false.
-                if (id >= 1 && id <= HK_TOOLS.Length) { handled = true; RunToolAsync(HK_TOOLS[id - 1]); }
+                // fonts/colors 走与页面消息相同的处理，其余交给 RunToolAsync。
+                if (id >= 1 && id <= HK_TOOLS.Length)
+                {
+                    handled = true;
+                    string tool = HK_TOOLS[id - 1];
+                    if (tool == "fonts") PostFonts();
+                    else if (tool == "colors") PostColors();
+                    else RunToolAsync(tool);
+                }
             }
             return IntPtr.Zero;
         }

@@ -116,19 +116,9 @@ namespace RenteLor
             // The file name is fixed for each process, so every call overwrites the previous ref2
             // image.
             var png = Path.Combine(tmp, "ai_ref2_" + Process.GetCurrentProcess().Id + ".png");
-            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
-            {
-                try
-                {
-                    double[] bb = new double[4];
-                    Com.Run(() => { var r = ExportSelectionPngEx(png, 1536, false); bb[0] = r[0]; bb[1] = r[1]; bb[2] = r[2]; bb[3] = r[3]; return null; }, 30000);
-                    // This result is guarded by _state rather than _snapLock, and no event signals
-                    // that it is done.
-                    lock (_state) { _ref2 = png; _ref2Bb = bb; }
-                    try { Log.W("aifloat ref2 ok sig=" + sig + " " + Box(bb[0], bb[1], bb[2], bb[3]) + " " + (new FileInfo(png).Length / 1024) + "KB"); } catch { }
-                }
-                catch (Exception ex) { try { Log.W("aifloat ref2 nudge failed: " + ex.Message); } catch { } }
-            });
+            // RefSelectionCapture exports, keeps the result under _state and hands the image to the
+            // page as a ref2 message.
+            System.Threading.ThreadPool.QueueUserWorkItem(new RefSelectionCapture { png = png, sig = sig }.Capture);
         }
 
         static void StartGenerate(string prompt)

@@ -196,7 +196,7 @@ public static partial class AiFloat {
             // Polls every 2 s for up to 180 s, each poll with a 25 s timeout; completed counts
             // only with a 2xx code, while a failed status or a non-2xx code ends the job at once.
             while (DateTime.UtcNow < deadline) {
-                string resp2 = HttpJson("https://3d.example/api/ai/cdr-gen.php?task_id=" + Uri.EscapeDataString(taskId), "GET", null, 25000, out code);
+                string resp2 = HttpJson(GenUrl + "?task_id=" + Uri.EscapeDataString(taskId), "GET", null, 25000, out code);
                 var r2 = J.Obj(J.Parse(resp2));
                 string st = r2 != null ? J.S(r2, "status", "") : "";
                 if (code >= 200 && code < 300 && st == "completed") { url = J.S(r2, "url", ""); break; }

@@ -12,17 +12,14 @@ namespace RenteLor
     public static partial class AiFloat
     {
         public const string PageUrl = "https://app.example/mock/ai-zhihui.html?v=20261127k";
-        const string GenUrl = "https://api.example/api/ai/cdr-gen.php";
+        internal const string GenUrl = "https://api.example/api/ai/cdr-gen.php";
         const string OcrUrl = "https://api.example/api/ai/cdr-ocr.php";
-        const string GenToken = "YOUR_GEN_TOKEN"; // 与服务端令牌成对配置
+        internal const string GenToken = "YOUR_GEN_TOKEN"; // 与服务端令牌成对配置
         static bool _started; static Dispatcher _ui; static DispatcherTimer _timer;
         static Window _win; static WebView2 _web; static bool _webInit, _webReady;
         static volatile bool _active; // 开关
         public static event Action<bool> StateChanged; // 开关状态变化事件(供开关按钮高亮)
-        static readonly object _lock = new object();
-        static double _scale = 1.0;
         static string _sig, _exportSig, _ocrSig;
-        static int _lastTextCount; // 上次文字数
         static volatile bool _genBusy;
         static volatile bool _refWait;   // 参考图等待态
         static string _refWaitSig;       // 进入参考图等待态时的选区指纹
@@ -30,7 +27,6 @@ namespace RenteLor
         static string _docKey;           // 当前文档key
         static string _snapPng;          // 本文档冻结参考图
         static double[] _snapBb;         // 参考图 bbox
-        static readonly object _snapLock = new object();
         static POINT _closePt;           // 面板关闭时的鼠标位置(移开后再显示)
         static bool _closePtSet;
         static bool _zoom;
@@ -72,6 +68,7 @@ namespace RenteLor
                     _timer.Interval = TimeSpan.FromMilliseconds(400);
                     _timer.Tick += delegate { Tick(); };
                     _timer.Start();
+                    LoadSettings(); // 恢复已保存的设置与快捷键
                     Log.W("aifloat started scale=" + _scale);
                     ProbeDoc();
                 }

@@ -76,55 +76,6 @@ namespace RenteLor
             // handled only inside InitWebAsync.
             InitWebAsync(userData);
         }
-        async static void InitWebAsync(string userData)
-        {
-            try
-            {
-                _web = new WebView2();
-                _web.DefaultBackgroundColor = System.Drawing.Color.Transparent;
-                // A null browser folder uses the installed runtime, and userData holds the
-                // profile.
-                var env = await CoreWebView2Environment.CreateAsync(null, userData);
-                await _web.EnsureCoreWebView2Async(env);
-#pragma warning restore 1998
-
-                var s = _web.CoreWebView2.Settings;
-                s.AreDefaultContextMenusEnabled = false;
-                s.IsZoomControlEnabled = false;
-                s.AreDevToolsEnabled = false;
-                s.IsStatusBarEnabled = false;
-                // Subscribed only here, because CoreWebView2 is null until EnsureCoreWebView2Async
-                // completes.
-                _web.CoreWebView2.WebMessageReceived += OnWebMessage;
-
-                // 映射根目录,确保本地路径能加载首页(file:// 在 WPF 里不可靠)
-                string htmlDir = Path.Combine(Path.GetDirectoryName(typeof(AiFloat).Assembly.Location), "AiFloat");
-                try
-                {
-                    _web.CoreWebView2.SetVirtualHostNameToFolderMapping(
-                        "syritia.local", htmlDir, CoreWebView2HostResourceAccessKind.Allow);
-                    _web.Source = new Uri("https://syritia.local/index.html");
-                    // Directory.GetFiles throws when the folder is missing, which also sends
-                    // control to the fallback navigation.
-                    Log.W("aifloat web init dir=" + htmlDir + " files=" + string.Join(",", Directory.GetFiles(htmlDir)));
-                }
-                catch (Exception ex)
-                {
-                    Log.W("aifloat mapping fallback: " + ex.GetType().Name + ": " + ex.Message);
-                    _web.CoreWebView2.Navigate(Path.Combine(htmlDir, "index.html"));
-                }
-                _webRetries = 0;    // 这轮初始化成功,清零重试计数
-                Log.W("aifloat web init started");
-            }
-            catch (Exception ex)
-            {
-                Log.W("aifloat web init failed: " + ex.GetType().Name + ": " + ex.Message);
-                // With _web null and _webReady false, later PostJson calls queue into _pending
-                // instead of using the failed control.
-                _web = null; _webReady = false;
-                ScheduleWebRetry();
-            }
-        }
         /// <summary>
         /// Allows one pending retry at a time and 12 in total; each waits 1.5 s on a pool thread,
         /// then runs on the UI dispatcher.

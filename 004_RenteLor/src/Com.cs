@@ -101,5 +101,10 @@ namespace RenteLor
             if (job2.Error != null) throw job2.Error;
             return job2.Result;
         }
+
+        public static T Run<T>(Func<T> fn, int timeoutMs)
+        {
+            return (T)Run(() => (object)fn(), timeoutMs);
+        }
     }
 }

@@ -14,11 +14,11 @@ using Drawing = System.Drawing;
 
 namespace CDRQuickApp {
   /// <summary>
-  /// COM declaration of the OLE drop-target interface. The GUID must match the system interface.
+  /// COM declaration of the OLE drop-target interface. The GUID is the system's IID_IDropTarget.
   /// Because it is declared as IUnknown-based, the order of the four methods sets the vtable slots,
   /// so do not reorder, insert or remove members.
   /// </summary>
-  [ComImport, Guid("4651CC88-73F6-4D38-8055-8B276AB6FD15"),
+  [ComImport, Guid("00000122-0000-0000-C000-000000000046"),
    InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
   public interface IDropTarget {
     /// <summary>
@@ -48,10 +48,10 @@ namespace CDRQuickApp {
               [In, Out] ref uint pdwEffect);
   }
   /// <summary>
-  /// The field layout and sizes must match what the native caller passes by value. Sequential
-  /// layout keeps x before y.
+  /// Two 32-bit LONGs, as the native caller passes them by value. Sequential layout keeps x
+  /// before y.
   /// </summary>
-  [StructLayout(LayoutKind.Sequential)] public struct POINTL { public long x; public long y; }
+  [StructLayout(LayoutKind.Sequential)] public struct POINTL { public int x; public int y; }
 
   // 注入页面的脚本单列在这里
   public static class WebFixes {
@@ -418,6 +418,38 @@ namespace CDRQuickApp {
     });
   }, true);
   try { hostPost({ type: 'cdrDropReady', base: BASE }); } catch (e) {}
+})();
+";
+    // 拖放由宿主接管（WindowDropTarget），页面收不到拖拽事件：宿主的提示文字经 __cdrqaDropOverlay 显示；
+    // 宿主解出的文件句柄随 cdrFiles 消息送来，取出文件后像浏览器拖放一样派发 drop，交给上面的脚本。
+    public const string DropBridgeScript = @"
+(function () {
+  if (window.top !== window.self) return;
+  var box = null;
+  window.__cdrqaDropOverlay = function (text) {
+    if (!document.body) return;
+    if (!box) {
+      box = document.createElement('div');
+      box.style.cssText = 'position:fixed;inset:0;z-index:2147483647;display:none;align-items:center;justify-content:center;background:rgba(20,20,30,.72);color:#fff;font:600 20px/1.6 sans-serif;text-align:center;border:3px dashed #4da3ff;pointer-events:none;';
+      document.body.appendChild(box);
+    }
+    box.textContent = text || '';
+    box.style.display = text ? 'flex' : 'none';
+  };
+  try {
+    window.chrome.webview.addEventListener('message', function (ev) {
+      var m = ev.data;
+      if (typeof m === 'string') { try { m = JSON.parse(m); } catch (e) { return; } }
+      if (!m || m.type !== 'cdrFiles' || !ev.additionalObjects) return;
+      var hs = [];
+      for (var i = 0; i < ev.additionalObjects.length; i++) if (ev.additionalObjects[i]) hs.push(ev.additionalObjects[i].getFile());
+      Promise.all(hs).then(function (files) {
+        var dt = new DataTransfer();
+        for (var j = 0; j < files.length; j++) dt.items.add(files[j]);
+        window.dispatchEvent(new DragEvent('drop', { dataTransfer: dt, bubbles: true, cancelable: true }));
+      }).catch(function () {});
+    });
+  } catch (e) {}
 })();
 ";
   }

@@ -68,7 +68,7 @@ namespace CdrQuickApp
                 string oldPath = oldRuntimeDir.TrimEnd('\\');
                 string newPath = rt.TrimEnd('\\');
                 Regex oldRe = new Regex(Regex.Escape(oldPath) + @"\\", RegexOptions.IgnoreCase);
-                string replaced = oldRe.Replace(txt, newPath + @"\\");
+                string replaced = oldRe.Replace(txt, newPath + @"\");
                 int hits = oldRe.Matches(txt).Count;
                 if (hits == 0) throw new Exception("清单里没找到当前运行时路径，无法切换");
 
