@@ -52,9 +52,9 @@ namespace QuickApp.Tests
             File.Delete(SetupApp.DryRunLog);
             Assert.Contains("DRYRUN OK", log);
             string runtime = Path.Combine(Path.GetTempPath(), "CDRQuickApp_dryrun", "root", "runtime");
-            foreach (string f in new[] { "APP .*CDRQuickApp.exe", "APP .*quickapp.ico", "APP .*win-x64.*WebView2Loader.dll",
+            foreach (string f in new[] { "APP .*CDRQuickApp.exe", "APP .*quickapp.ico", "APP .*win-x64.*WebView2Loader.dll", @"APP .*root[/\\]WebView2Loader.dll",
                                          "RUNTIME .*AdvertDocker.dll", "RUNTIME .*RenteLor.dll", "RUNTIME .*QuickAppClean.dll",
-                                         "RUNTIME .*WebView2Loader.dll", "ADDON .*AppUI.xslt", "ADDON .*CorelDrw.addon", "ADDON .*quickapp 0",
+                                         "RUNTIME .*WebView2Loader.dll", @"RUNTIME .*assets[/\\]su7_car.png", "ADDON .*AppUI.xslt", "ADDON .*CorelDrw.addon", "ADDON .*quickapp 0",
                                          "ICO_HEAD 00-00-01-00" })
                 Assert.Matches(f, log);
             var hosted = log.Split('\n').Where(l => l.StartsWith("HOSTED ")).ToList();
@@ -77,6 +77,8 @@ namespace QuickApp.Tests
                 Assert.Equal(Path.Combine(tmp, "root", "CDRQuickApp.exe"), exe);
                 Assert.True(File.Exists(exe));
                 Assert.True(File.Exists(Path.Combine(root, "runtimes", "win-x64", "native", "WebView2Loader.dll")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "runtimes", "win-x64", "native", "WebView2Loader.dll")),
+                             File.ReadAllBytes(Path.Combine(root, "WebView2Loader.dll")));
                 Assert.Equal(100, pct.Last());
 
                 string runtimeDir;
@@ -89,6 +91,12 @@ namespace QuickApp.Tests
                 string xslt = File.ReadAllText(Path.Combine(targets[0], "AppUI.xslt"));
                 Assert.DoesNotContain("__RUNTIME_DIR__", xslt);
                 Assert.Contains(Path.Combine(root, "runtime") + "\\RenteLor.dll,", xslt);
+                // Each docker opens from a check button in the design program's Dockers menu.
+                var ui = System.Xml.Linq.XDocument.Parse(xslt);
+                foreach (string d in new[] { "9b8362e1-0185-44f1-80b2-0f002c227ded", "c1c4b1d9-8783-476f-a1bd-ef6524b303a7" })
+                    Assert.Contains(ui.Descendants("itemData"), i => (string)i.Attribute("type") == "checkButton"
+                        && (string)i.Attribute("check") == "*Docker('" + d + "')"
+                        && (string)i.Attribute("dynamicCategory") == "2cc24a3e-fe24-4708-9a74-9c75406eebcd");
                 Assert.True(File.Exists(Path.Combine(targets[0], "CorelDrw.addon")));
                 Assert.False(File.Exists(Path.Combine(root, "addon_targets.txt")));
             }

@@ -155,7 +155,8 @@ namespace QuickApp.Tests
         [Fact]
         public void PosterCarSavesCdrPngPreviewAndSvg()
         {
-            var r = Ok(Tool("poster_car", "car_image", Png("car.png", 300, 120), "width", 400, "height", 300, "model", "x9",
+            // No car_image: the bundled assets/su7_car.png beside RenteLor.dll is used.
+            var r = Ok(Tool("poster_car", "width", 400, "height", 300, "model", "x9",
                 "save_path", Path.Combine(Out, "poster.cdr")));
             Assert.Equal("X9", J.S(r, "model", ""));
             foreach (string k in new[] { "cdr", "png", "preview", "svg" })

@@ -40,11 +40,14 @@ namespace RenteLor
 
         /// <summary>
         /// The parameterless constructor lets the control be created without an app object; the
-        /// shown constructor never reads app.
+        /// design program creates the toolbar button at its start, before any docker opens, so app
+        /// is handed to Startup.Attach (which may run more than once) and the toggle works at once.
         /// </summary>
         public AiToggleButton() : this(null) { }
         public AiToggleButton(object app)
         {
+            try { Startup.Attach(app); }
+            catch (Exception ex) { Log.W("ai toggle button attach: " + ex.Message); }
             Width = 94;
             Height = 48;
 

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 namespace RenteLor
 {
     /// <summary>
-    /// 运行时入口：宿主 docker (AdvertDocker.Host) 在 UI 线程构造时调用 Attach，可重复调用。
+    /// 运行时入口：宿主 docker (AdvertDocker.Host) 和工具栏的 AiToggleButton 在 UI 线程构造时调用 Attach，可重复调用。
     /// 先启动不含 WPF 类型的部分（设计程序连接、COM 执行器、工具桥），再启动 WPF 部分
     /// （结果卡片、AI 悬浮面板）；WPF 部分各在独立小方法里，加载失败（没有 WPF 的机器）只记日志，
     /// 桥照常工作。

@@ -225,6 +225,7 @@ namespace CDRQuickApp.Setup
                 {
                     Status("正在安装桌面版…");
                     Progress(0);
+                    Installer.CloseDesktopApp(root);
                     exe = Installer.InstallDesktop(root, pct => Progress(pct * 0.5));
                     SetupLog.Write("INSTALL desktop ok " + exe);
                     Status(cores.Count > 0 ? "正在安装插件…" : "未检测到 CorelDRAW，跳过插件");

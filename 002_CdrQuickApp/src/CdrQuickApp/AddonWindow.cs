@@ -75,6 +75,8 @@ namespace CDRQuickApp
         [DllImport("user32.dll")] static extern int RegisterClipboardFormat(string name);
         [DllImport("ole32.dll")]
         static extern void ReleaseStgMedium(ref STGMEDIUM pMedium);
+        [DllImport("kernel32.dll")] static extern IntPtr GlobalLock(IntPtr h);
+        [DllImport("kernel32.dll")] static extern bool GlobalUnlock(IntPtr h);
 
         const uint DROPEFFECT_COPY = 1;
         const int DVASPECT_CONTENT = 1, TYMED_HGLOBAL = 1, TYMED_ISTREAM = 4;
@@ -127,12 +129,13 @@ namespace CDRQuickApp
                 var fe = NewFormat(CF_FILEDESCRIPTORW, TYMED_HGLOBAL, -1);
                 data.GetData(ref fe, out med);
                 if (med.unionmember == IntPtr.Zero) return names;
-                int count = Marshal.ReadInt32(med.unionmember);
-                int stride = (NameAt(IntPtr.Add(med.unionmember, 4)) != null) ? 544 : 560;
+                IntPtr p = GlobalLock(med.unionmember);
+                int count = Marshal.ReadInt32(p);
                 for (int i = 0; i < count && i < 30; i++) {
-                    string n = NameAt(IntPtr.Add(med.unionmember, 4 + i * stride + 64));
+                    string n = NameAt(IntPtr.Add(p, 4 + i * 592 + 72));
                     if (n != null) names.Add(n);
                 }
+                GlobalUnlock(med.unionmember);
             } catch (Exception e) { AppShell.Log("NAMES ERR " + e.Message); }
             finally { if (med.unionmember != IntPtr.Zero || med.pUnkForRelease != null) ReleaseStgMedium(ref med); }
             return names;
@@ -145,7 +148,8 @@ namespace CDRQuickApp
                 STGMEDIUM med;
                 data.GetData(ref fe, out med);
                 if (med.unionmember == IntPtr.Zero) return false;
-                int n = Marshal.ReadInt32(med.unionmember);
+                int n = Marshal.ReadInt32(GlobalLock(med.unionmember));
+                GlobalUnlock(med.unionmember);
                 ReleaseStgMedium(ref med);
                 return n > 0;
             } catch { return false; }
@@ -158,14 +162,13 @@ namespace CDRQuickApp
             var fe = NewFormat(CF_FILEDESCRIPTORW, TYMED_HGLOBAL, -1);
             data.GetData(ref fe, out med);
             if (med.unionmember == IntPtr.Zero) return paths;
-            IntPtr h = med.unionmember;
+            IntPtr h = GlobalLock(med.unionmember);
             int count = Marshal.ReadInt32(h);
             string dir = Path.Combine(Path.GetTempPath(), "cdrappstore_drop");
             Directory.CreateDirectory(dir);
-            const int STRIDE = 544;
             for (int i = 0; i < count && i < 20; i++) {
-                IntPtr e = IntPtr.Add(h, 4 + i * STRIDE);
-                string rel = Marshal.PtrToStringUni(IntPtr.Add(e, 64), 260);
+                IntPtr e = IntPtr.Add(h, 4 + i * 592);
+                string rel = Marshal.PtrToStringUni(IntPtr.Add(e, 72), 260);
                 int z = rel.IndexOf('\0');
                 if (z >= 0) rel = rel.Substring(0, z).Trim();
                 if (rel.Length == 0) continue;
@@ -177,6 +180,7 @@ namespace CDRQuickApp
                 paths.Add(dest);
             }
             } finally {
+                if (med.unionmember != IntPtr.Zero) GlobalUnlock(med.unionmember);
                 if (med.unionmember != IntPtr.Zero || med.pUnkForRelease != null) ReleaseStgMedium(ref med);
             }
             return paths;
