@@ -318,6 +318,8 @@ namespace QuickApp.Tests
             int dirty = -1;
             With(app, new string[0], () => Assert.True(HotRestart.TryCountDirty(out dirty)));
             Assert.Equal(2, dirty);
+            // Both are unnamed, so saving them fails and the restart is held.
+            With(app, new string[0], () => Assert.StartsWith("有 2 个文档没能保存", HotRestart.TryRestart(false)));
             With(null, new string[0], () => Assert.False(HotRestart.TryCountDirty(out dirty)));   // unknown, not zero
             With(new object(), new string[0], () => Assert.False(HotRestart.TryCountDirty(out dirty)));
         }

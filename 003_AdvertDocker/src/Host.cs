@@ -21,7 +21,7 @@ namespace AdvertDocker
     try { if (window.chrome && window.chrome.webview) window.chrome.webview.postMessage(JSON.stringify(o)); } catch (e) {}
   }
   var origOpen = XMLHttpRequest.prototype.open;
-  var origSend = XMLHttpRequest.prototype.send;
+  var origSend = XMLHttpRequest.prototype.send, last = '';
   XMLHttpRequest.prototype.open = function (method, url) {
     this.__syritiaUrl = String(url || '');
     return origOpen.apply(this, arguments);
@@ -52,7 +52,7 @@ namespace AdvertDocker
       });
     }
     if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/poll') !== -1) {
-      var px = this, last = '';
+      var px = this;
       px.addEventListener('loadend', function () {
         try {
           var r = JSON.parse(px.responseText), d = (r && r.data) || {};
@@ -171,6 +171,7 @@ namespace AdvertDocker
         private WebView2 _webView;
         private static bool _loaderPathSet;
         private static readonly object _loaderLock = new object();
+        private static Host _current; // the newest Host, the one the static events call
 
         public Host() { Init(null); }
 
@@ -182,12 +183,13 @@ namespace AdvertDocker
             try
             {
                 try { RenteLor.Startup.Attach(app); } catch { }
-                // This subscription is never removed, so the static event keeps this control alive
-                // for as long as the event source lives.
+                // A new Host takes over from the one before it, which is let go of both static
+                // events, so a discarded control is neither kept alive nor called.
+                if (_current != null) { RenteLor.AiFloat.StateChanged -= _current.OnAiStateChanged; RenteLor.GalleryBridge.AssetReady -= _current.PushAssetToPage; }
+                _current = this;
                 RenteLor.AiFloat.StateChanged += OnAiStateChanged;
                 // Removing before adding keeps this handler subscribed once per instance if Init
-                // ever runs again on the same control. Other Host instances each add their own
-                // handler to the static event.
+                // ever runs again on the same control.
                 RenteLor.GalleryBridge.AssetReady -= PushAssetToPage;
                 RenteLor.GalleryBridge.AssetReady += PushAssetToPage;
                 var dir = Path.GetDirectoryName(this.GetType().Assembly.Location);
@@ -499,10 +501,9 @@ namespace AdvertDocker
 
         private static string JsonStr(string s)
         {
-            if (s == null) s = "";
-            // This escapes only backslash, double quote, CR and LF. A null value becomes an empty
-            // JSON string.
-            return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
+            // RenteLor.J.Str escapes backslash, double quote and every control character. A null
+            // value becomes an empty JSON string.
+            return RenteLor.J.Str(s ?? "");
         }
 
         private static void EnsureLoaderPath(string syritiaDir)

@@ -31,6 +31,8 @@ namespace AdvertDocker
         /// </summary>
         static readonly object _loaderLock = new object();
         static bool _loaderPathSet;
+        /// <summary>The newest Host, the one the static events call.</summary>
+        static Host _current;
 
         WebView2 _webView;
 
@@ -49,7 +51,7 @@ namespace AdvertDocker
         /// that request's previous value.
         /// </summary>
         const string QrRedirectFixScript =
-            "\n(function () {\n  function post(o) {\n    try { if (window.chrome && window.chrome.webview) window.chrome.webview.postMessage(JSON.stringify(o)); } catch (e) {}\n  }\n  var origOpen = XMLHttpRequest.prototype.open;\n  var origSend = XMLHttpRequest.prototype.send;\n  XMLHttpRequest.prototype.open = function (method, url) {\n    this.__syritiaUrl = String(url || '');\n    return origOpen.apply(this, arguments);\n  };\n  XMLHttpRequest.prototype.send = function (body) {\n    try {\n      if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/create') !== -1 && typeof body === 'string') {\n        var data = JSON.parse(body);\n        if (data && typeof data.redirect === 'string') {\n          var u = new URL(data.redirect, window.location.origin);\n          if (u.pathname === '/login' || u.pathname === '/login/') {\n            u.pathname = '/app/login';\n            data.redirect = u.toString();\n            body = JSON.stringify(data);\n            post({ type: 'qrRedirectPatched', redirect: data.redirect });\n          }\n        }\n      }\n    } catch (e) { post({ type: 'qrRedirectPatchError', error: String(e) }); }\n    if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/create') !== -1) {\n      var xhr = this;\n      xhr.addEventListener('loadend', function () {\n        try {\n          var resp = JSON.parse(xhr.responseText);\n          var qr = resp && resp.data && resp.data.qrUrl;\n          if (qr) post({ type: 'qrUrl', url: qr });\n        } catch (e) {}\n      });\n    }\n    if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/poll') !== -1) {\n      var px = this, last = '';\n      px.addEventListener('loadend', function () {\n        try {\n          var r = JSON.parse(px.responseText), d = (r && r.data) || {};\n          var st = String(d.status || '') + (d.token ? ' token' : '');\n          if (st !== last) { last = st; post({ type: 'qrPoll', status: st }); }\n        } catch (e) {}\n      });\n    }\n    return origSend.call(this, body);\n  };\n})();\n";
+            "\n(function () {\n  function post(o) {\n    try { if (window.chrome && window.chrome.webview) window.chrome.webview.postMessage(JSON.stringify(o)); } catch (e) {}\n  }\n  var origOpen = XMLHttpRequest.prototype.open;\n  var origSend = XMLHttpRequest.prototype.send, last = '';\n  XMLHttpRequest.prototype.open = function (method, url) {\n    this.__syritiaUrl = String(url || '');\n    return origOpen.apply(this, arguments);\n  };\n  XMLHttpRequest.prototype.send = function (body) {\n    try {\n      if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/create') !== -1 && typeof body === 'string') {\n        var data = JSON.parse(body);\n        if (data && typeof data.redirect === 'string') {\n          var u = new URL(data.redirect, window.location.origin);\n          if (u.pathname === '/login' || u.pathname === '/login/') {\n            u.pathname = '/app/login';\n            data.redirect = u.toString();\n            body = JSON.stringify(data);\n            post({ type: 'qrRedirectPatched', redirect: data.redirect });\n          }\n        }\n      }\n    } catch (e) { post({ type: 'qrRedirectPatchError', error: String(e) }); }\n    if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/create') !== -1) {\n      var xhr = this;\n      xhr.addEventListener('loadend', function () {\n        try {\n          var resp = JSON.parse(xhr.responseText);\n          var qr = resp && resp.data && resp.data.qrUrl;\n          if (qr) post({ type: 'qrUrl', url: qr });\n        } catch (e) {}\n      });\n    }\n    if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/poll') !== -1) {\n      var px = this;\n      px.addEventListener('loadend', function () {\n        try {\n          var r = JSON.parse(px.responseText), d = (r && r.data) || {};\n          var st = String(d.status || '') + (d.token ? ' token' : '');\n          if (st !== last) { last = st; post({ type: 'qrPoll', status: st }); }\n        } catch (e) {}\n      });\n    }\n    return origSend.call(this, body);\n  };\n})();\n";
 
         /// <summary>
         /// Hides buttons that hold the Windows download icon (the closest button ancestor, or one
@@ -95,6 +97,10 @@ namespace AdvertDocker
                 try { RenteLor.Startup.Attach(app); }
                 catch { }
 
+                // A new Host takes over from the one before it, which is let go of both static
+                // events, so a discarded panel is neither kept alive nor called.
+                if (_current != null) { AiFloat.StateChanged -= _current.OnAiStateChanged; GalleryBridge.AssetReady -= _current.PushAssetToPage; }
+                _current = this;
                 AiFloat.StateChanged += OnAiStateChanged;
 
                 // Removing before adding keeps this instance's handler subscribed at most once,
@@ -483,15 +489,13 @@ static bool IsTrustedPage(string source)
         }
 
         /// <summary>
-        /// Quotes a string for JSON by escaping backslashes first, so later-added escapes are not
-        /// doubled, then quotes, CR and LF; null becomes an empty string. Example: a"b becomes
+        /// Quotes a string for JSON through J.Str, which escapes backslashes, quotes and every
+        /// control character (tab included); null becomes an empty string. Example: a"b becomes
         /// "a\"b".
         /// </summary>
         static string JsonStr(string s)
         {
-            if (s == null) s = "";
-            return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"")
-                          .Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
+            return J.Str(s ?? "");
         }
 
         /// <summary>

@@ -54,12 +54,12 @@ namespace RenteLor {
           try { if ((int)sel.Count > 0) sh = sel.Item(1); } catch { }
         }
       }
-      // Last resort takes the layer's final shape, taken to be the newest one.
+      // Last resort takes the front-most shape, item 1, which is the newest one.
       if (sh == null) {
         dynamic ots = null;
         try { ots = page.Shapes; } catch { }
         if (ots != null) {
-          try { int n = (int)ots.Count; if (n > 0) sh = ots.Item(n); } catch { }
+          try { int n = (int)ots.Count; if (n > 0) sh = ots.Item(1); } catch { }
         }
       }
       if (sh == null) throw new Exception("导入结果图失败：找不到新对象");

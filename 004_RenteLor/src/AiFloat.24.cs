@@ -51,9 +51,9 @@ namespace RenteLor {
                 try {
                     dynamic shapes = layer.Shapes;
                     int after = (int)shapes.Count;
-                    // The fallback takes the last item as the new shape, so before=4 and after=6
-                    // picks item 6.
-                    if (after > before) inserted = shapes.Item(after);
+                    // The collection runs front to back, so once it has grown (before=4, after=6)
+                    // the new import is item 1.
+                    if (after > before) inserted = shapes.Item(1);
                 } catch { }
             }
             if (inserted == null) throw new Exception("导入矢量图失败：找不到新对象");

@@ -43,9 +43,9 @@ namespace RenteLor {
       try {
         dynamic items = layer.Shapes;
         int after = (int)items.Count;
-        // Compares against the caller's pre-import count: before 3, after 5 returns Item(5); no
-        // growth returns null.
-        if (after > before) { return items.Item(after); }
+        // Compares against the caller's pre-import count: before 3, after 5 returns the front-most
+        // Item(1); no growth returns null.
+        if (after > before) { return items.Item(1); }
       } catch { }
       return null;
     }

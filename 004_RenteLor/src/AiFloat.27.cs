@@ -23,7 +23,7 @@ public static partial class AiFloat
         // bounds' top.
         if (ctop <= 0 || double.IsNaN(ctop) || ctop > 1000000) ctop = 0;
         // 高度按图片自身宽高比换算，读图失败时沿用选区高度
-        double H = B - T;
+        double H = T - B;
         try
         {
             using (var img = Image.FromFile(png))
@@ -63,7 +63,7 @@ public static partial class AiFloat
             }
             catch { }
         }
-        // The fallbacks are the first selected shape, then the layer's last shape.
+        // The fallbacks are the first selected shape, then the layer's front-most (newest) shape.
         if (imp == null)
         {
             try
@@ -79,7 +79,7 @@ public static partial class AiFloat
         }
         if (imp == null)
         {
-            try { var shs = layer.Shapes; int n = (int)shs.Count; if (n > 0) imp = shs.Item(n); } catch { }
+            try { var shs = layer.Shapes; int n = (int)shs.Count; if (n > 0) imp = shs.Item(1); } catch { }
         }
         if (imp == null) throw new Exception("导入结果图失败：找不到新对象");
         try { imp.SizeWidth = R2-L2; } catch (Exception exr) { Log.W("aifloat import size-w: "+exr.Message); }

@@ -7,7 +7,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace RenteLor
 {
-    public static class AiFloat
+    public static partial class AiFloat
     {
         static void CollectTextItems(dynamic s, string path, List<object> outList, int depth)
         {

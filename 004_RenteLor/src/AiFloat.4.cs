@@ -275,9 +275,9 @@ namespace RenteLor
             _exportSig = sig;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                // The process id in the file name keeps running instances apart, and each export
-                // overwrites the file.
-                string png = Path.Combine(Path.GetTempPath(), "CDRQuickApp", "ai_ref_" + Process.GetCurrentProcess().Id + ".png");
+                // The process and thread ids in the file name keep running instances and exports
+                // running at once apart; a later export on the same thread overwrites the file.
+                string png = Path.Combine(Path.GetTempPath(), "CDRQuickApp", "ai_ref_" + Process.GetCurrentProcess().Id + "_" + Thread.CurrentThread.ManagedThreadId + ".png");
                 try
                 {
                     // Runs on a pool thread so the panel stays responsive; on failure, _exportSig

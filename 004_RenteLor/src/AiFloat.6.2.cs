@@ -223,9 +223,9 @@ namespace RenteLor
             _exportSig = sig;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                // The file name carries the process id, so two running instances never write over
-                // each other's PNG.
-                string png = Path.Combine(Path.GetTempPath(), "CDRQuickApp", "ai_ref_" + Process.GetCurrentProcess().Id + ".png");
+                // The process and thread ids in the file name keep running instances and exports
+                // running at once apart; a later export on the same thread overwrites the file.
+                string png = Path.Combine(Path.GetTempPath(), "CDRQuickApp", "ai_ref_" + Process.GetCurrentProcess().Id + "_" + Thread.CurrentThread.ManagedThreadId + ".png");
                 try
                 {
                     Com.Run(delegate { ExportSelectionPngEx(png, 2048, true); return null; }, 25000);

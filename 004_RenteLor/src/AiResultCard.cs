@@ -95,12 +95,13 @@ namespace RenteLor
                 // _busy is cleared before any early return, so an ignored result still ends the
                 // busy state. For example, after × during generation, _dismissed is true and the
                 // result is dropped; if the card was hidden by Hide, both wasBusy and IsOpen are
-                // false and it is dropped as well.
+                // false and it is dropped as well. A result that arrives while the panel is hidden
+                // or off is dropped and the waiting card is hidden with it.
                 bool wasBusy = _busy;
                 _busy = false;
                 if (_dismissed) { return; }
                 if (!wasBusy && !IsOpen) { return; }
-                if (!PanelVisible()) { return; }
+                if (!PanelVisible()) { if (_card != null) { _card.Hide(); } return; }
                 EnsureCard();
                 BuildDone(pngPath);
                 Show();
@@ -115,7 +116,7 @@ namespace RenteLor
                 _busy = false;
                 if (_dismissed) { return; }
                 if (!wasBusy && !IsOpen) { return; }
-                if (!PanelVisible()) { return; }
+                if (!PanelVisible()) { if (_card != null) { _card.Hide(); } return; }
                 EnsureCard();
                 BuildError(msg);
                 Show();

@@ -188,6 +188,8 @@ namespace RenteLor
                     // Images under 2 pixels on either side are rejected before anything is
                     // imported.
                     if (iw < 2 || ih < 2) throw new Exception("图片尺寸异常");
+                    // A request cancelled or superseded during the download ends silently here.
+                    if (!Active(gen)) return;
                     string err2 = InsertAt(png, pt, iw, ih);
                     if (err2 != null) Notify(notify, "error", err2);
                     else Notify(notify, "done", null);
@@ -399,7 +401,7 @@ namespace RenteLor
                         {
                             dynamic shapes = lay.Shapes;
                             int shapeCount = (int)shapes.Count;
-                            if (shapeCount > 0) sel = shapes.Item(shapeCount);
+                            if (shapeCount > 0) sel = shapes.Item(1);
                         }
                         catch { }
                     }

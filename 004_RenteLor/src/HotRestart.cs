@@ -1,7 +1,7 @@
 /*
  * Saves and counts unsaved documents through the application's COM object, and restarts the
- * running process. TryRestart can first save dirty named documents through SaveDirtyDocs. It then
- * writes a PowerShell script that kills this process id, waits for it to exit and relaunches the
+ * running process. TryRestart can first save dirty named documents through SaveDirtyDocs, and
+ * holds the restart with a message while any document is still unsaved after that. It then writes a PowerShell script that kills this process id, waits for it to exit and relaunches the
  * same executable, and starts that script hidden without waiting for it. It returns null on
  * success or a user-facing message on failure. TryCountDirty returns false when the check cannot
  * be completed, so callers can tell an unknown count from zero.
@@ -27,6 +27,9 @@ namespace RenteLor
                 if (!discardUnsaved)
                 {
                     SaveDirtyDocs();
+                    // A document that could not be saved (unnamed or failed) holds the restart.
+                    int left;
+                    if (TryCountDirty(out left) && left > 0) return "有 " + left + " 个文档没能保存，请先手动保存，或选择不保存直接重启";
                 }
 
                 // The pid and executable path are written into the script so it can target this

@@ -62,7 +62,7 @@ namespace RenteLor
             }
             else
             {
-                try { doc.Save(); } catch { }
+                try { doc.Save(); } catch (Exception e) { return R.Fail("保存失败：" + e.Message); }
             }
             string outPath = path;
             if (string.IsNullOrEmpty(outPath))

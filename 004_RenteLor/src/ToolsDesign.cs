@@ -316,27 +316,29 @@ namespace RenteLor
                     doc = Cdr.NewDoc();
                     if (!string.IsNullOrEmpty(session))
                     {
-                        // When the table is full, the first key returned by enumeration is removed
-                        // before the new session is added. Documents stay open and are only
+                        // When the table is full, the session stored earliest (by its timestamp) is
+                        // removed before the new session is added. Documents stay open and are only
                         // forgotten.
                         if (SessionDocs.Count >= MaxSessions)
                         {
                             string oldest = null;
-                            foreach (var k2 in SessionDocs.Keys) { oldest = k2; break; }
+                            foreach (var k2 in SessionDocs.Keys) if (oldest == null || (long)SessionDocs[k2][1] < (long)SessionDocs[oldest][1]) oldest = k2;
                             if (oldest != null) SessionDocs.Remove(oldest);
                         }
-                        SessionDocs[session] = new object[] { doc };
+                        SessionDocs[session] = new object[] { doc, Stopwatch.GetTimestamp() };
                     }
-                    try { doc.Activate(); } catch { }
                 }
-                // 3 sets document units to millimetres. SetSize and all geometry below are in mm.
-                doc.Unit = 3; // mm
+                // A reused session document is activated too, so the later stages draw on it.
+                try { doc.Activate(); } catch { }
             }
             else
             {
                 doc = Cdr.A.ActiveDocument;
                 if (doc == null) return R.Fail("没有打开的文档，先建画板");
             }
+            // 3 sets document units to millimetres for every stage. SetSize and all geometry below
+            // are in mm.
+            doc.Unit = 3; // mm
             dynamic page = doc.ActivePage;
             try { page.Activate(); } catch { }
             if (stage == "canvas")

@@ -137,7 +137,7 @@ namespace RenteLor
                 // Spreads the spec bullets across 496 design units. The Max keeps a single bullet
                 // from dividing by zero. When the texts are wider than the span, the gap goes
                 // negative and they overlap.
-                double gap = (M(496.0) - total_bw) / Math.Max(1, bullets.Count - 1);
+                double gap = (X(496.0) - total_bw) / Math.Max(1, bullets.Count - 1);
                 double bx = X(40.0);
                 for (int i = 0; i < specs.Count; i++)
                 {

@@ -14,7 +14,7 @@ namespace CDRQuickApp.Setup
         public const string Version = "1.0.29";
         public const string Company = "示例软件有限公司";
         public const string BrandUrl = "https://www.vendor.example/";
-        public const string EulaUrl = "https://vendor.example/privacy.html";
+        public const string EulaUrl = "https://vendor.example/eula.html";
         public const string PrivacyUrl = "https://vendor.example/privacy.html";
         public const string WebView2Url =
             "https://downloads.vendor.example/webview2/MicrosoftEdgeWebView2RuntimeInstallerX64.exe";

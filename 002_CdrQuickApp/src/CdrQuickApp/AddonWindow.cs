@@ -210,12 +210,17 @@ namespace CDRQuickApp
                 long size = stat.cbSize;
                 if (size <= 0 || size > 2L * 1024 * 1024 * 1024) return null;
                 byte[] all = new byte[size]; int got = 0;
-                while (got < size) {
-                    byte[] buf = new byte[(int)Math.Min(1024 * 1024, size - got)];
-                    strm.Read(buf, buf.Length, IntPtr.Zero);
-                    Buffer.BlockCopy(buf, 0, all, got, buf.Length);
-                    got += buf.Length;
-                }
+                IntPtr pRead = Marshal.AllocHGlobal(4);
+                try {
+                    while (got < size) {
+                        byte[] buf = new byte[(int)Math.Min(1024 * 1024, size - got)];
+                        strm.Read(buf, buf.Length, pRead);
+                        int n = Marshal.ReadInt32(pRead);
+                        if (n <= 0) return null;
+                        Buffer.BlockCopy(buf, 0, all, got, n);
+                        got += n;
+                    }
+                } finally { Marshal.FreeHGlobal(pRead); }
                 return all;
             } catch (Exception e) { AppShell.Log("CONTENTS ERR " + e.Message); return null; }
             finally { if (med.unionmember != IntPtr.Zero || med.pUnkForRelease != null) ReleaseStgMedium(ref med); }

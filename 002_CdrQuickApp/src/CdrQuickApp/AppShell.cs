@@ -179,12 +179,13 @@ namespace CDRQuickApp
                 }
             }
             catch { }
-            // 镜像 POST（完全异步，端点不可达静默失败；端点可由环境变量 CDRQUICKAPP_LOG_URL 改指）
+            // 镜像 POST（完全异步，端点不可达静默失败；只在环境变量 CDRQUICKAPP_LOG_URL 指定端点时发送）
             try
             {
+                string url = Environment.GetEnvironmentVariable("CDRQUICKAPP_LOG_URL");
+                if (string.IsNullOrEmpty(url)) return;
                 byte[] body = System.Text.Encoding.UTF8.GetBytes(line);
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
-                    Environment.GetEnvironmentVariable("CDRQUICKAPP_LOG_URL") ?? "http://192.168.1.8:3847/api/log");
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
                 req.Method = "POST"; req.ContentType = "text/plain; charset=utf-8";
                 req.ContentLength = body.Length; req.Timeout = 1500;
                 System.Threading.ThreadPool.QueueUserWorkItem(_ => {

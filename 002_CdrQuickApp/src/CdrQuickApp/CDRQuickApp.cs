@@ -100,7 +100,7 @@ namespace CDRQuickApp {
     try { if (window.chrome && window.chrome.webview) window.chrome.webview.postMessage(JSON.stringify(o)); } catch (e) {}
   }
   var origOpen = XMLHttpRequest.prototype.open;
-  var origSend = XMLHttpRequest.prototype.send;
+  var origSend = XMLHttpRequest.prototype.send, last = '';
   XMLHttpRequest.prototype.open = function (method, url) {
     this.__syritiaUrl = String(url || '');
     return origOpen.apply(this, arguments);
@@ -131,7 +131,7 @@ namespace CDRQuickApp {
       });
     }
     if (this.__syritiaUrl && this.__syritiaUrl.indexOf('/api/auth/qr-login/poll') !== -1) {
-      var px = this, last = '';
+      var px = this;
       px.addEventListener('loadend', function () {
         try {
           var r = JSON.parse(px.responseText), d = (r && r.data) || {};
@@ -376,6 +376,7 @@ namespace CDRQuickApp {
     if (!hasCdr(e.dataTransfer)) return;
     e.preventDefault(); e.stopPropagation();
     depth = 0;
+    handed = false;
     if (dragWatch) { clearTimeout(dragWatch); dragWatch = null; }
     var files = cdrFiles(e.dataTransfer.files);
     if (!files.length) { hide(); return; }
