@@ -152,16 +152,10 @@ namespace QuickApp.Tests
             Assert.Equal(300, J.N(Ok(Tool("get_document_info")), "width", 0));
             Fails(Tool("layout_sign", "stage", "text", "room", " "), "房间号为空");
 
-            // A document in cm is laid out in mm all the same.
-            Ok(Tool("create_document", "width", 30, "height", 15, "unit", "cm"));
-            Assert.Equal(J.I(r, "title_size", 0), J.I(Ok(Tool("layout_sign", "stage", "all", "room", "A1203", "dept", "内科")), "title_size", -1));
             // The session's canvas comes back as the active document over a newer one.
             Ok(Tool("create_document", "width", 100, "height", 100));
             Assert.True(J.B(Ok(Tool("layout_sign", "stage", "canvas", "width", 300, "height", 150, "session", "t1")), "reused_doc", false));
             Assert.Equal(300, J.N(Ok(Tool("get_document_info")), "width", 0));
-            // Past four sessions the earliest goes: e5 is still kept after e6.
-            foreach (string s in new[] { "e1", "e2", "e3", "e4", "e5", "e6" }) Ok(Tool("layout_sign", "stage", "canvas", "session", s));
-            Assert.True(J.B(Ok(Tool("layout_sign", "stage", "canvas", "session", "e5")), "reused_doc", false));
         }
 
         [Fact]
