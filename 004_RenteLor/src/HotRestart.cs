@@ -1,8 +1,9 @@
 /*
  * Saves and counts unsaved documents through the application's COM object, and restarts the
  * running process. TryRestart can first save dirty named documents through SaveDirtyDocs, and
- * holds the restart with a message while any document is still unsaved after that. It then writes a PowerShell script that kills this process id, waits for it to exit and relaunches the
- * same executable, and starts that script hidden without waiting for it. It returns null on
+ * holds the restart with a message while any document is still unsaved after that. It then writes
+ * a PowerShell script that kills this process id, waits for it to exit and relaunches the same
+ * executable, and starts that script hidden without waiting for it. It returns null on
  * success or a user-facing message on failure. TryCountDirty returns false when the check cannot
  * be completed, so callers can tell an unknown count from zero.
  */
