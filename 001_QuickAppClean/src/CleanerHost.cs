@@ -118,10 +118,10 @@ namespace QuickAppClean
             {
                 try
                 {
-                    string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                    string docDir = Path.Combine(lad, "CDRQuickApp", "WebView2", "Docker");
-                    RemoveDir(docDir);
-                    Log("CLEAN DISK udf removed " + docDir);
+                    string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                    string userDataDir = Path.Combine(localAppData, "CDRQuickApp", "WebView2", "Docker");
+                    RemoveDir(userDataDir);
+                    Log("CLEAN DISK udf removed " + userDataDir);
                 }
                 catch (Exception e) { Log("CLEAN DISK UDF ERR " + e.Message); }
             }
@@ -205,11 +205,11 @@ namespace QuickAppClean
             try
             {
                 dynamic fw = ((dynamic)_app).FrameWork;
-                fw.HideDocker("c1c4b1d9-8783-476f-a1bd-ef6524b303a7");
+                fw.HideDocker(CleanDockerGuid);
                 Log("CLEAN HIDE SELF OK");
                 // ShowDocker has its own try so a failure is logged as a panel error rather than a
                 // hide error.
-                try { fw.ShowDocker("9b8362e1-0185-44f1-80b2-0f002c227ded"); Log("CLEAN SHOW PANEL OK"); }
+                try { fw.ShowDocker(MainDockerGuid); Log("CLEAN SHOW PANEL OK"); }
                 catch (Exception e) { Log("CLEAN SHOW PANEL ERR " + e.Message); }
             }
             catch (Exception e)
