@@ -25,15 +25,15 @@ namespace CDRQuickApp.Setup
             {
                 var di = new DriveInfo("D");
                 if (di.IsReady && di.DriveType == DriveType.Fixed)
-                    cands.Add(Path.Combine(@"D:\Program Files", "CDR快应用"));
+                    cands.Add(Path.Combine(@"D:\Program Files", SetupApp.ProductName));
             }
             catch { }
             var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            cands.Add(Path.Combine(string.IsNullOrEmpty(pf) ? @"C:\Program Files" : pf, "CDR快应用"));
+            cands.Add(Path.Combine(string.IsNullOrEmpty(pf) ? @"C:\Program Files" : pf, SetupApp.ProductName));
             foreach (var c in cands)
                 if (CanWrite(c)) return c;
             var la = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return Path.Combine(la, "Programs", "CDR快应用");
+            return Path.Combine(la, "Programs", SetupApp.ProductName);
         }
 
         /// <summary>
@@ -275,11 +275,11 @@ namespace CDRQuickApp.Setup
             try
             {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\CDRQuickApp"))
+                    SetupApp.UninstallKey))
                 {
                     if (k == null) return;
-                    k.SetValue("DisplayName", "CDR快应用");
-                    k.SetValue("DisplayVersion", "1.0.29");
+                    k.SetValue("DisplayName", SetupApp.ProductName);
+                    k.SetValue("DisplayVersion", SetupApp.Version);
                     k.SetValue("Publisher", "Example Software Ltd.");
                     k.SetValue("InstallLocation", root);
                     k.SetValue("DisplayIcon", DesktopExe(root));
@@ -301,13 +301,13 @@ namespace CDRQuickApp.Setup
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             string startRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                             "Microsoft", "Windows", "Start Menu", "Programs");
-            string startDir = Path.Combine(startRoot, "CDR快应用");
+            string startDir = Path.Combine(startRoot, SetupApp.ProductName);
             try
             {
                 dynamic dl = sh.CreateShortcut(Path.Combine(desktop, "CDR快应用.lnk"));
                 dl.TargetPath = exe; dl.WorkingDirectory = root;
                 if (File.Exists(ico)) dl.IconLocation = ico;
-                dl.Description = "CDR快应用";
+                dl.Description = SetupApp.ProductName;
                 dl.Save();
             }
             catch { }
@@ -324,7 +324,7 @@ namespace CDRQuickApp.Setup
                 dynamic ds = sh.CreateShortcut(Path.Combine(startDir, "CDR快应用.lnk"));
                 ds.TargetPath = exe; ds.WorkingDirectory = root;
                 if (File.Exists(ico)) ds.IconLocation = ico;
-                ds.Description = "CDR快应用";
+                ds.Description = SetupApp.ProductName;
                 ds.Save();
 
                 dynamic du = sh.CreateShortcut(Path.Combine(startDir, "卸载 CDR快应用.lnk"));
@@ -375,7 +375,7 @@ namespace CDRQuickApp.Setup
                 sb.AppendLine("DRYRUN OK");
             }
             catch (Exception ex) { sb.AppendLine("DRYRUN FAIL " + ex); }
-            try { File.WriteAllText(@"C:\ProgramData\CDRQuickApp_dryrun.log", sb.ToString(), new System.Text.UTF8Encoding(false)); } catch { }
+            try { File.WriteAllText(SetupApp.DryRunLog, sb.ToString(), new System.Text.UTF8Encoding(false)); } catch { }
         }
 
         // --- Uninstall ---
@@ -391,7 +391,7 @@ namespace CDRQuickApp.Setup
             try
             {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\CDRQuickApp"))
+                    SetupApp.UninstallKey))
                 {
                     if (k != null) info.Root = k.GetValue("InstallLocation") as string;
                 }
@@ -403,7 +403,7 @@ namespace CDRQuickApp.Setup
             if (string.IsNullOrEmpty(info.Root))
             {
                 string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string def = Path.Combine(string.IsNullOrEmpty(pf) ? @"C:\Program Files" : pf, "CDR快应用");
+                string def = Path.Combine(string.IsNullOrEmpty(pf) ? @"C:\Program Files" : pf, SetupApp.ProductName);
                 if (IsDesktopInstalled(def)) info.Root = def;
             }
             return info;
@@ -458,7 +458,7 @@ namespace CDRQuickApp.Setup
             // shortcuts + uninstall registry
             report(3, "run", 0, "正在清理快捷方式与注册表…");
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\CDRQuickApp", false); }
+                SetupApp.UninstallKey, false); }
             catch { }
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             try { File.Delete(Path.Combine(desktop, "CDR快应用.lnk")); } catch { }
@@ -466,7 +466,7 @@ namespace CDRQuickApp.Setup
                                             "Microsoft", "Windows", "Start Menu", "Programs");
             try
             {
-                string startDir = Path.Combine(startRoot, "CDR快应用");
+                string startDir = Path.Combine(startRoot, SetupApp.ProductName);
                 if (Directory.Exists(startDir)) Directory.Delete(startDir, true);
             }
             catch { }
