@@ -192,7 +192,7 @@ namespace CDRQuickApp.Setup
         }
 
         // Extract the runtime, then copy the add-on into every detected version's addons dir.
-        public static List<string> InstallAddon(string root, List<CorelDetect.Found> cores, out string runtimeDir, Action<int, int> progress)
+        public static List<string> InstallAddon(string root, List<CorelDetect.Found> versions, out string runtimeDir, Action<int, int> progress)
         {
             string runtime = Path.Combine(root, "runtime");
             Payload.Extract("runtime/", runtime, null);
@@ -200,7 +200,7 @@ namespace CDRQuickApp.Setup
 
             var targets = new List<string>();
             int done = 0;
-            foreach (var c in cores)
+            foreach (var c in versions)
             {
                 // In test mode each version gets its own folder under TestRoot, named from the
                 // suite name with invalid file-name characters turned into '_'.
@@ -216,7 +216,7 @@ namespace CDRQuickApp.Setup
                 targets.Add(dir);
                 done++;
                 // Reports (done, total) after each version has been fully extracted.
-                if (progress != null) progress(done, cores.Count);
+                if (progress != null) progress(done, versions.Count);
             }
             // addon_targets.txt lists one directory per line. It is written only when at least one
             // target exists.

@@ -26,7 +26,7 @@ namespace CDRQuickApp.Setup
         readonly TextBlock _status = new TextBlock { Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DimGray };
         readonly Button _installButton = new Button { Content = "立即安装", Width = 120, Height = 32, IsDefault = true, IsEnabled = false, HorizontalAlignment = HorizontalAlignment.Right };
 
-        List<CorelDetect.Found> _cores = new List<CorelDetect.Found>();
+        List<CorelDetect.Found> _versions = new List<CorelDetect.Found>();
         string _root;
         bool _osOk;
         bool _busy;
@@ -119,17 +119,17 @@ namespace CDRQuickApp.Setup
                 string os = EnvCheck.OsLabel();
                 bool admin = EnvCheck.IsAdmin();
                 string wv = EnvCheck.WebView2Version();
-                var cores = CorelDetect.Scan();
+                var versions = CorelDetect.Scan();
                 string root = Installer.DefaultRoot();
                 SetupLog.Write("CHECK os=" + os + " ok=" + _osOk + " admin=" + admin + " wv2=" + (wv ?? "none") +
-                               " corel=" + cores.Count + " root=" + root);
+                               " corel=" + versions.Count + " root=" + root);
                 Ui(() =>
                 {
                     _envText.Text = "系统：" + os + (admin ? "（管理员）" : "（普通用户）");
                     _wvText.Text = "WebView2 运行时：" + (wv != null ? wv : "未安装，安装时自动下载");
                     _root = root;
                     _rootText.Text = "安装位置：" + root;
-                    ShowCores(cores);
+                    ShowVersions(versions);
                     if (!_osOk)
                     {
                         Status("当前系统不受支持（需要 Windows 7 及以上的 64 位系统）", true);
@@ -142,16 +142,16 @@ namespace CDRQuickApp.Setup
             }) { IsBackground = true }.Start();
         }
 
-        void ShowCores(List<CorelDetect.Found> cores)
+        void ShowVersions(List<CorelDetect.Found> versions)
         {
-            _cores = cores;
-            if (cores.Count == 0)
+            _versions = versions;
+            if (versions.Count == 0)
             {
                 _corelText.Text = "未检测到 CorelDRAW，插件将不会安装；可手动选择 CorelDRW.exe。";
                 _pickButton.Visibility = Visibility.Visible;
                 return;
             }
-            _corelText.Text = "已检测到：" + string.Join("、", cores.Select(c => c.DisplayName).ToArray());
+            _corelText.Text = "已检测到：" + string.Join("、", versions.Select(c => c.DisplayName).ToArray());
             _pickButton.Visibility = Visibility.Collapsed;
         }
 
@@ -172,7 +172,7 @@ namespace CDRQuickApp.Setup
                 Status("所选文件无效，请选择 CorelDRW.exe", true);
                 return;
             }
-            ShowCores(new List<CorelDetect.Found> { found });
+            ShowVersions(new List<CorelDetect.Found> { found });
         }
 
         // --- Install ---
@@ -182,12 +182,12 @@ namespace CDRQuickApp.Setup
             _busy = true;
             _installButton.IsEnabled = false;
             _pickButton.IsEnabled = false;
-            var cores = _cores;
+            var versions = _versions;
             string root = _root;
-            new Thread(() => RunInstall(root, cores)) { IsBackground = true }.Start();
+            new Thread(() => RunInstall(root, versions)) { IsBackground = true }.Start();
         }
 
-        void RunInstall(string root, List<CorelDetect.Found> cores)
+        void RunInstall(string root, List<CorelDetect.Found> versions)
         {
             string exe = null;
             bool portable = false;
@@ -211,7 +211,7 @@ namespace CDRQuickApp.Setup
                 }
 
                 // 2. The design program must be closed while its add-on files are replaced
-                if (cores.Count > 0 && EnvCheck.CorelRunning() && !CloseCorel()) return;
+                if (versions.Count > 0 && EnvCheck.CorelRunning() && !CloseCorel()) return;
 
                 // 3. Install root; when it cannot be written, run a portable copy instead
                 if (!Installer.CanWrite(root))
@@ -228,9 +228,9 @@ namespace CDRQuickApp.Setup
                     Installer.CloseDesktopApp(root);
                     exe = Installer.InstallDesktop(root, pct => Progress(pct * 0.5));
                     SetupLog.Write("INSTALL desktop ok " + exe);
-                    Status(cores.Count > 0 ? "正在安装插件…" : "未检测到 CorelDRAW，跳过插件");
+                    Status(versions.Count > 0 ? "正在安装插件…" : "未检测到 CorelDRAW，跳过插件");
                     string runtimeDir;
-                    var targets = Installer.InstallAddon(root, cores, out runtimeDir,
+                    var targets = Installer.InstallAddon(root, versions, out runtimeDir,
                         (done, total) => Progress(50 + (total <= 0 ? 50 : done * 50.0 / total)));
                     SetupLog.Write("INSTALL addon ok runtime=" + runtimeDir + " targets=" + targets.Count);
                 }
