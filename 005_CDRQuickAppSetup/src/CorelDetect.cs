@@ -52,9 +52,9 @@ namespace CDRQuickApp.Setup {
             // programsDir = <根>\<suite>\Programs64 → 取 <suite> 名
             string suiteDir = Path.GetDirectoryName(programsDir) ?? "";
             string name = Path.GetFileName(suiteDir) ?? "";
-            string grand = Path.GetFileName(programsDir) ?? "";
+            string programsName = Path.GetFileName(programsDir) ?? "";
             // With no parent folder name, falls back to the Programs folder's own name.
-            if (string.IsNullOrEmpty(name)) return grand;
+            if (string.IsNullOrEmpty(name)) return programsName;
             int ver;
             // A purely numeric folder such as "2019" gets its parent prepended, e.g.
             // Corel\CorelDRAW\2019 gives "CorelDRAW 2019".

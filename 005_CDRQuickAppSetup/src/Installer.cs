@@ -370,8 +370,8 @@ namespace CDRQuickApp.Setup
 
                 string ico = Path.Combine(root, "quickapp.ico");
                 sb.AppendLine("ICO_HEAD " + BitConverter.ToString(File.ReadAllBytes(ico).Take(8).ToArray()));
-                string s3 = Path.Combine(target, "quickapp");
-                sb.AppendLine("ADDON_HEAD " + BitConverter.ToString(File.ReadAllBytes(s3).Take(4).ToArray()) + " " + new FileInfo(s3).Length);
+                string quickappFile = Path.Combine(target, "quickapp");
+                sb.AppendLine("ADDON_HEAD " + BitConverter.ToString(File.ReadAllBytes(quickappFile).Take(4).ToArray()) + " " + new FileInfo(quickappFile).Length);
                 sb.AppendLine("DRYRUN OK");
             }
             catch (Exception ex) { sb.AppendLine("DRYRUN FAIL " + ex); }

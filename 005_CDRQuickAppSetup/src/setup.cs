@@ -452,9 +452,9 @@ namespace CDRQuickApp.Setup
                     while (true)
                     {
                         lock (gate) { if (error != null) break; }
-                        int s = Interlocked.Increment(ref next);
-                        if (s >= chunks) break;
-                        long start = s * DownloadChunkBytes;
+                        int chunk = Interlocked.Increment(ref next);
+                        if (chunk >= chunks) break;
+                        long start = chunk * DownloadChunkBytes;
                         long end = Math.Min(total, start + DownloadChunkBytes) - 1;
                         DownloadChunk(sources, part, start, end, ref done, total, progress, ref lastReport);
                     }
@@ -700,8 +700,8 @@ namespace CDRQuickApp.Setup
                     string full = entry.FullName.Replace('\\', '/');
                     if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
                     if (full.EndsWith("/")) continue;
-                    string rel0 = full.Substring(prefix.Length).TrimStart('/');
-                    if (rel0.Length == 0) continue;
+                    string rel = full.Substring(prefix.Length).TrimStart('/');
+                    if (rel.Length == 0) continue;
                     entries.Add(entry);
                 }
                 int n = 0;
