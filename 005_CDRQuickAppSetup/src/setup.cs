@@ -52,8 +52,7 @@ namespace CDRQuickApp.Setup
             args = args ?? new string[0];
             if (args.Any(a => string.Equals(a, "/uninstall", StringComparison.OrdinalIgnoreCase)))
             {
-                var ua = new System.Windows.Application();
-                ua.Run(new UninstallWindow());
+                new System.Windows.Application().Run(new UninstallWindow());
                 return;
             }
             if (args.Any(a => string.Equals(a, "/dryrun", StringComparison.OrdinalIgnoreCase)))
@@ -71,8 +70,7 @@ namespace CDRQuickApp.Setup
                 AutoMode = true;
             }
             SetupLog.Write("START v" + Version + " test=" + TestMode + " auto=" + AutoMode);
-            var app = new System.Windows.Application();
-            app.Run(new SetupWindow());
+            new System.Windows.Application().Run(new SetupWindow());
         }
     }
 
@@ -673,8 +671,7 @@ namespace CDRQuickApp.Setup
 
         public static System.IO.Stream Open()
         {
-            var asm = typeof(Payload).Assembly;
-            Stream s = asm.GetManifestResourceStream(ResourceName);
+            Stream s = typeof(Payload).Assembly.GetManifestResourceStream(ResourceName);
             if (s == null)
                 throw new InvalidOperationException("安装包内嵌资源缺失：" + ResourceName);
             return s;
