@@ -378,7 +378,7 @@ static bool IsTrustedPage(string source)
         {
             try
             {
-                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\CDRQuickApp"))
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(HotUpdate.RegUninstall))
                 {
                     if (key != null)
                     {
