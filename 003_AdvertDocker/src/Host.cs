@@ -149,7 +149,7 @@ namespace AdvertDocker
                 CoreWebView2Environment env =
                     await CoreWebView2Environment.CreateAsync(null, userData, null);
 
-                // 启动瞬间宿主所在桌面可能临时不可用，错误码 1412(HOST_DESKTOP_UNAVAILABLE)。等一下再试E
+                // 启动瞬间宿主所在桌面可能临时不可用，错误码 1412(HOST_DESKTOP_UNAVAILABLE)。等一下再试。
                 for (int attempt = 0; ; attempt++)
                 {
                     try
@@ -200,7 +200,7 @@ namespace AdvertDocker
                 try { WxFiles.Warmup(); }
                 catch (Exception we) { Log("WX WARMUP ERR " + we.Message); }
 
-                // 云端登录即打开；不先渲染本地启动壳E
+                // 云端登录即打开；不先渲染本地启动壳。
                 _webView.Source = new Uri(StartUrl);
                 Log("OK url=" + StartUrl + " engine=" + env.BrowserVersionString);
             }
