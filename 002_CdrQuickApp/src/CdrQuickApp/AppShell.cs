@@ -96,8 +96,7 @@ namespace CDRQuickApp
             // 空闲清理后台跑（非关键路径）
             System.Threading.ThreadPool.QueueUserWorkItem(_ => Housekeeping());
 
-            var app = new Application();
-            app.Run(new PortraitWindow(url));
+            new Application().Run(new PortraitWindow(url));
         }
 
         static void RunFreshReset(int parentId)

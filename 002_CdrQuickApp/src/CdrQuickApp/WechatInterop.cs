@@ -109,8 +109,7 @@ namespace CDRQuickApp
             _accepting = false;
             if (effect == DROPEFFECT_NONE) { _owner.SetDropOverlay(false, null); return; }
             try {
-                var all = ExtractFiles(data);
-                var cdr = all.FindAll(delegate(string f) { return f.EndsWith(".cdr", StringComparison.OrdinalIgnoreCase); });
+                var cdr = ExtractFiles(data).FindAll(delegate(string f) { return f.EndsWith(".cdr", StringComparison.OrdinalIgnoreCase); });
                 AppShell.Log("DROP extracted=" + cdr.Count);
                 if (cdr.Count == 0) {
                     effect = DROPEFFECT_NONE;
