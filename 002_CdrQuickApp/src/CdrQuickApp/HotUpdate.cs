@@ -141,10 +141,10 @@ namespace CdrQuickApp
             }
             catch { }
 
-            var coreRoots = new List<string>();
-            AddCorelRoot(coreRoots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-            AddCorelRoot(coreRoots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
-            AddCorelRoot(coreRoots, Environment.GetEnvironmentVariable("ProgramW6432"));
+            var corelRoots = new List<string>();
+            AddCorelRoot(corelRoots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            AddCorelRoot(corelRoots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
+            AddCorelRoot(corelRoots, Environment.GetEnvironmentVariable("ProgramW6432"));
             try
             {
                 foreach (DriveInfo drive in DriveInfo.GetDrives())
@@ -153,10 +153,10 @@ namespace CdrQuickApp
                     {
                         if (!drive.DriveType.Equals(DriveType.Fixed) || !drive.IsReady) continue;
                         string drv = drive.RootDirectory.FullName;
-                        AddCorelRoot(coreRoots, Path.Combine(drv, "Program Files"));
-                        AddCorelRoot(coreRoots, Path.Combine(drv, "Program Files (x86)"));
+                        AddCorelRoot(corelRoots, Path.Combine(drv, "Program Files"));
+                        AddCorelRoot(corelRoots, Path.Combine(drv, "Program Files (x86)"));
                         string altCorel = Path.Combine(drv, "Corel");
-                        if (Directory.Exists(altCorel)) coreRoots.Add(altCorel);
+                        if (Directory.Exists(altCorel)) corelRoots.Add(altCorel);
                     }
                     catch { }
                 }
@@ -164,7 +164,7 @@ namespace CdrQuickApp
             catch { }
 
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string cr in coreRoots)
+            foreach (string cr in corelRoots)
             {
                 if (string.IsNullOrEmpty(cr) || !seen.Add(cr)) continue;
                 string found = WalkAddon(cr, 0);

@@ -53,7 +53,7 @@ namespace CdrQuickApp
             var th = new Thread(delegate()
             {
                 if (hot) RunHot(url, md5, version, post);
-                else Run(url, md5, post);
+                else RunInstaller(url, md5, post);
             });
             th.IsBackground = true;
             th.Start();
@@ -122,7 +122,7 @@ namespace CdrQuickApp
             finally { lock (Gate) { _busy = false; } }
         }
 
-        static void Run(string url, string md5, Action<string> post)
+        static void RunInstaller(string url, string md5, Action<string> post)
         {
             string exePath = null;
             bool launched = false; // 拉起后不再清除 _busy
