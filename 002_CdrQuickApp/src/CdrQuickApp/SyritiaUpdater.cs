@@ -136,7 +136,7 @@ namespace CdrQuickApp
                 if (string.IsNullOrEmpty(fileName) || !fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     fileName = "CDRQuickApp_Setup_Update.exe";
                 exePath = Path.Combine(dir, fileName);
-                if (!File.Exists(exePath) || md5 == null || !Md5Equals(exePath, md5) || md5 == null)
+                if (!File.Exists(exePath) || md5 == null || !Md5Equals(exePath, md5))
                 {
                     try { if (File.Exists(exePath)) File.Delete(exePath); } catch { }
                     Download(url, exePath, post);
