@@ -232,7 +232,7 @@ namespace CDRQuickApp {
     if (hideTimer) { clearTimeout(hideTimer); hideTimer = null; }
   }
   function hide() { if (overlay) overlay.style.display = 'none'; }
-  function hasCdr(dt) {
+  function hasFiles(dt) {
     if (!dt) return false;
     var ts = dt.types;
     if (ts) { for (var i = 0; i < ts.length; i++) if (ts[i] === 'Files') return true; }
@@ -356,24 +356,24 @@ namespace CDRQuickApp {
     dragWatch = setTimeout(function () { depth = 0; hide(); }, 3000);
   }
   window.addEventListener('dragenter', function (e) {
-    if (!hasCdr(e.dataTransfer)) return;
+    if (!hasFiles(e.dataTransfer)) return;
     e.preventDefault(); e.stopPropagation();
     depth++;
     markDragging();
   }, true);
   window.addEventListener('dragover', function (e) {
-    if (!hasCdr(e.dataTransfer)) return;
+    if (!hasFiles(e.dataTransfer)) return;
     e.preventDefault(); e.stopPropagation();
     e.dataTransfer.dropEffect = 'copy';
     markDragging();
   }, true);
   window.addEventListener('dragleave', function (e) {
-    if (!hasCdr(e.dataTransfer)) return;
+    if (!hasFiles(e.dataTransfer)) return;
     depth = depth > 0 ? depth - 1 : 0;
     if (depth === 0) hide();
   }, true);
   window.addEventListener('drop', function (e) {
-    if (!hasCdr(e.dataTransfer)) return;
+    if (!hasFiles(e.dataTransfer)) return;
     e.preventDefault(); e.stopPropagation();
     depth = 0;
     handed = false;
