@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using CDRQuickApp;
 using Xunit;
 
-// Desktop app log (job 6): AppShell.Log. AppShell's statics read the environment once, so it is set
+// Desktop app log: AppShell.Log. AppShell's statics read the environment once, so it is set
 // before the class is first touched: data root in a temp folder holding a log already at its 20 MB
 // limit, mirror endpoint on a 127.0.0.1 listener.
 public class DesktopAppTests
