@@ -91,7 +91,7 @@ namespace RenteLor
             // This is the scale from document units to the unit given by ToUnits(1.0, 3). A failed
             // or non-positive result falls back to 1, which keeps the divisions below finite.
             double unitImg = 1.0;
-            try { unitImg = (double)app.ToUnits(1.0, 3); } catch { }
+            try { unitImg = (double)app.ToUnits(1.0, Cdr.UnitMM); } catch { }
             if (unitImg <= 1e-9) unitImg = 1.0;
             // 以页面左下角为原点换算导出矩形
             double pgL = 0, pgB = 0;
@@ -125,13 +125,13 @@ namespace RenteLor
 
             // If reading the unit fails, priorNm stays at 3, and that is the value restored in the
             // finally block.
-            int priorNm = 3;
+            int priorNm = Cdr.UnitMM;
             try { priorNm = (int)app.Unit; } catch { }
             // 导出期间临时切换文档单位,结束后复位
             bool done = false;
             try
             {
-              app.Unit = 3;
+              app.Unit = Cdr.UnitMM;
               // There are up to three area attempts: round 0 passes the bottom edge once, and
               // round 1 passes the top edge twice.
               for (int tr = 0; tr < 2 && !done; tr++)
@@ -148,8 +148,8 @@ namespace RenteLor
                         // The temporary rectangle is passed as the export range and is cleared in
                         // finally after every attempt.
                         abr = Cdr.A.CreateRect(cx, imgTop, w, h);
-                        dynamic eb = app.ExportBitmap(path, 802, 1, 4,
-                            pw, ph, dpi, dpi, 1, false, false, true, false, 0 /*RGB*/,
+                        dynamic eb = app.ExportBitmap(path, Cdr.FilterPNG, Cdr.RangeCurrentPage, Cdr.ColorRGB,
+                            pw, ph, dpi, dpi, Cdr.AntialiasNormal, false, false, true, false, Cdr.CompressionNone,
                             Cdr.PaletteOptions(), abr);
                         if (eb != null)
                         {
@@ -202,8 +202,8 @@ namespace RenteLor
                     // path uses range 2 and the bottom edge.
                     try { abr = Cdr.A.CreateRect(cx, cy, w, h); } catch { }
                     try { if (File.Exists(path)) File.Delete(path); } catch { }
-                    dynamic eb = app.ExportBitmap(path, 802, 2, 4,
-                        pw, ph, dpi, dpi, 1, false, false, true, false, 0,
+                    dynamic eb = app.ExportBitmap(path, Cdr.FilterPNG, 2, Cdr.ColorRGB,
+                        pw, ph, dpi, dpi, Cdr.AntialiasNormal, false, false, true, false, Cdr.CompressionNone,
                         Cdr.PaletteOptions(), abr);
                     if (eb != null)
                     {

@@ -18,7 +18,7 @@ public static partial class AiFloat
         double L = bb[0], T = bb[1], R = bb[2], B = bb[3];
         dynamic doc = Cdr.Doc();
         double ctop = 0;
-        try { ctop = 20.0 * (double)doc.ToUnits(1.0, 3); } catch { }
+        try { ctop = 20.0 * (double)doc.ToUnits(1.0, Cdr.UnitMM); } catch { }
         // A failed, non-positive, NaN or huge conversion yields no gap, so the image starts at the
         // bounds' top.
         if (ctop <= 0 || double.IsNaN(ctop) || ctop > 1000000) ctop = 0;

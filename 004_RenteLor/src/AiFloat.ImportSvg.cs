@@ -37,7 +37,7 @@ namespace RenteLor {
                 // the third failure is thrown.
                 try { insertedAny = layer.Import(svg, 0); }
                 catch (Exception e2) { Log.W("aifloat vecai import2: " + e2.Message);
-                    try { insertedAny = layer.Import(svg, 1345, impOpts); }
+                    try { insertedAny = layer.Import(svg, Cdr.FilterSVG, impOpts); }
                     catch (Exception e3) { throw new Exception("导入矢量图失败：" + e3.Message); } } }
             // 取回导入结果：优先返回值，其次 before 之后的新对象
             dynamic inserted = null;

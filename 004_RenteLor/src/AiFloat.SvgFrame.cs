@@ -123,7 +123,7 @@ namespace RenteLor
             double gap = 0;
             // The gap is 20 times what doc.ToUnits(1.0, 3) returns. A failure, a non-positive or
             // NaN value, or a value over 1,000,000 gives no gap.
-            try { gap = Math.Max(0, (double)doc.ToUnits(1.0, 3)) * 20.0; } catch { }
+            try { gap = Math.Max(0, (double)doc.ToUnits(1.0, Cdr.UnitMM)) * 20.0; } catch { }
             if (gap <= 0 || Double.IsNaN(gap) || gap > 1000000) gap = 0;
             double target = b1 - gap;
             // 第二步：轴对齐边框移动。随后逐步复核，兼容 shape 外发光/特效带来的可视包围差。

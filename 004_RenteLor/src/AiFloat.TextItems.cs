@@ -74,7 +74,7 @@ namespace RenteLor
             {
                 dynamic d = doc as dynamic;
                 if (d == null) return v;
-                var _uinch = (double)d.ToUnits(1.0, 3);
+                var _uinch = (double)d.ToUnits(1.0, Cdr.UnitMM);
                 // A zero or negative result falls through, and v is returned unchanged.
                 if (_uinch > 1e-9) return v / _uinch;
             }

@@ -22,7 +22,7 @@ namespace RenteLor {
             int keepMax = Math.Min(selCount, 50);
             bool grouped = false;
             try {
-                doc.Unit = 3;
+                doc.Unit = Cdr.UnitMM;
                 // grouped ensures EndCommandGroup runs only if a group actually opened.
                 try { doc.BeginCommandGroup("标注"); grouped = true; } catch { }
                 try { app.Optimization = true; } catch { }

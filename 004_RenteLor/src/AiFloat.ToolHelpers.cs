@@ -15,7 +15,7 @@ namespace RenteLor {
             return sr;
         }
         static double ToDocMm(dynamic app, dynamic doc, double mm) {
-            try { return (double)app.ConvertUnits(mm, 3, (int)doc.Unit); } catch { return mm; }
+            try { return (double)app.ConvertUnits(mm, Cdr.UnitMM, (int)doc.Unit); } catch { return mm; }
         }
     }
 }

@@ -79,7 +79,7 @@ namespace RenteLor
             if (total <= 0) throw new Exception("选中的对象没有可测量的曲线（位图或文字请先转曲）");
             double mm;
             // If the conversion call fails, the raw total is shown without conversion.
-            try { mm = (double)doc.FromUnits(total, 3 /* cdrMillimeter */); }
+            try { mm = (double)doc.FromUnits(total, Cdr.UnitMM); }
             catch { mm = total; }
             // For example, 123.456 becomes "123.5" and 20.0 becomes "20". The invariant culture
             // keeps the dot as the separator.

@@ -49,7 +49,7 @@ namespace RenteLor
         /// Current side length, shared by the window and the root border so both stay square and
         /// the same size.
         /// </summary>
-        private static double _size = 44.0;
+        private static double _size = DefaultSize;
 
         public static double Size { get { return _size; } }
         public static bool IsShown { get { return _win != null && _win.IsVisible; } }
