@@ -189,9 +189,9 @@ namespace RenteLor
                         try { dynamic doc = Cdr.Doc(); wmm = Math.Round(DocMm(doc, r[2] - r[0]), 1); hmm = Math.Round(DocMm(doc, r[3] - r[1]), 1); } catch { }
                         return null;
                     }, 30000);
-                    // This result is guarded by _state rather than _snapLock, and no event signals
+                    // This result is guarded by _ref2Lock rather than _snapLock, and no event signals
                     // that it is done.
-                    lock (_state) { _ref2 = png; _ref2Bb = bb; }
+                    lock (_ref2Lock) { _ref2 = png; _ref2Bb = bb; }
                     // Encoding runs after Com.Run returns, reading the file at png with quality
                     // 88.
                     string durl = MakeJpegDataUrl(png, 1600, 88);

@@ -21,7 +21,7 @@ namespace RenteLor
         static volatile bool _pinned;        // 面板置顶(页面 pin 按钮)
         static int _toolBusy;                // RunToolAsync 用 Interlocked 切换 0/1
         static object _lastResult;           // 最近一次 AI 生成导入的形状(_resLock 保护)
-        static readonly object _state = new object(); // 第二参考图结果锁
+        static readonly object _ref2Lock = new object(); // 第二参考图结果锁
         static string _ref2;                 // 第二参考图 PNG
         static double[] _ref2Bb;             // 第二参考图 bbox
         static System.Windows.Interop.HwndSource _hkSrc; // 接收 WM_HOTKEY 的隐藏窗口

@@ -3,7 +3,7 @@
  * selection to curves, including text inside PowerClip contents. Shapes are reached through
  * late-bound dynamic calls, and most failures are swallowed so that a missing member on one shape
  * does not stop the rest. SetRefWait drives the primary snapshot, which later readers collect
- * through _snapLock and _snapEvt. CaptureRef2 keeps its own result under _state.
+ * through _snapLock and _snapEvt. CaptureRef2 keeps its own result under _ref2Lock.
  */
 using System;
 using System.Diagnostics;
@@ -116,7 +116,7 @@ namespace RenteLor
             // The file name is fixed for each process, so every call overwrites the previous ref2
             // image.
             var png = Path.Combine(tmp, "ai_ref2_" + Process.GetCurrentProcess().Id + ".png");
-            // RefSelectionCapture exports, keeps the result under _state and hands the image to the
+            // RefSelectionCapture exports, keeps the result under _ref2Lock and hands the image to the
             // page as a ref2 message.
             System.Threading.ThreadPool.QueueUserWorkItem(new RefSelectionCapture { png = png, sig = sig }.Capture);
         }

@@ -14,7 +14,7 @@ namespace RenteLor {
             if (sr == null || (int)sr.Count == 0) throw new Exception("请先在画布上选中对象");
             return sr;
         }
-        static double ToDocMm(dynamic app, dynamic doc, double mm) {
+        static double MmToDocUnits(dynamic app, dynamic doc, double mm) {
             try { return (double)app.ConvertUnits(mm, Cdr.UnitMM, (int)doc.Unit); } catch { return mm; }
         }
     }

@@ -24,10 +24,10 @@ namespace RenteLor
             if (doc == null) throw new Exception("没有打开的文档");
             dynamic sel = SelOrThrow(doc);
             // Half of the 16 mm size is passed as both size arguments of CreateEllipse2.
-            double d = ToDocMm(app, doc, 16) / 2;
-            double spacing = ToDocMm(app, doc, 250);
-            double margin = ToDocMm(app, doc, 20);
-            double outlineW = ToDocMm(app, doc, 0.3);
+            double d = MmToDocUnits(app, doc, 16) / 2;
+            double spacing = MmToDocUnits(app, doc, 250);
+            double margin = MmToDocUnits(app, doc, 20);
+            double outlineW = MmToDocUnits(app, doc, 0.3);
             object white = app.CreateRGBColor(255, 255, 255);
             object gray = app.CreateRGBColor(138, 144, 153);
 
