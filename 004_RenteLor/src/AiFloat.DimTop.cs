@@ -13,9 +13,9 @@ namespace RenteLor
             double dimY = t + gap;
             // Tick is at least 2.5; gap 20 gives tick 3.6 and offset 1.6.
             double tick = Math.Max(gap * 0.18, 2.5f);
-            double gapPx2 = Math.Min(gap * 0.08, 2f);
-            DimSeg(doc, l, t + gapPx2, l, dimY + tick * 0.6, color);
-            DimSeg(doc, r, t + gapPx2, r, dimY + tick * 0.6, color);
+            double offset = Math.Min(gap * 0.08, 2f);
+            DimSeg(doc, l, t + offset, l, dimY + tick * 0.6, color);
+            DimSeg(doc, r, t + offset, r, dimY + tick * 0.6, color);
             DimSeg(doc, l - tick * 0.6, dimY, r + tick * 0.6, dimY, color);
             DimSeg(doc, l - tick, dimY - tick, l + tick, dimY + tick, color);
             DimSeg(doc, r - tick, dimY - tick, r + tick, dimY + tick, color);

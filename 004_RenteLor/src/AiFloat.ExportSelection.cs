@@ -22,12 +22,12 @@ namespace RenteLor
         // 避免页面尺寸远大于内容时 Selection 模式输出大片空白
         private static double[] ExportSelectionPngEx(string path, int width, bool pageFallback)
         {
-            dynamic app = Cdr.Doc();
+            dynamic doc = Cdr.Doc();
             dynamic sel = null;
             int n = 0;
             // SelectionRange is tried first and Selection is used if reading it throws; a failing
             // Count leaves n at 0, so the empty-selection error is raised.
-            try { sel = app.SelectionRange; } catch { sel = app.Selection; }
+            try { sel = doc.SelectionRange; } catch { sel = doc.Selection; }
             try { n = (int)sel.Count; } catch { }
             if (n <= 0)
                 throw new Exception("没有选中对象");
@@ -53,8 +53,8 @@ namespace RenteLor
             double mgn = Math.Max(0.5, (maxR - minL) * 0.01);
             minL -= mgn; maxR += mgn; minB -= mgn; maxT += mgn;
 
-            double wmm = DocMm(app, maxR - minL);
-            double hmm = DocMm(app, maxT - minB);
+            double wmm = DocMm(doc, maxR - minL);
+            double hmm = DocMm(doc, maxT - minB);
 
             // 画面外的对象会把包围盒撑到离谱,直接报错
             if (wmm > 200000 || hmm > 200000)
@@ -91,7 +91,7 @@ namespace RenteLor
             // This is the scale from document units to the unit given by ToUnits(1.0, 3). A failed
             // or non-positive result falls back to 1, which keeps the divisions below finite.
             double unitImg = 1.0;
-            try { unitImg = (double)app.ToUnits(1.0, Cdr.UnitMM); } catch { }
+            try { unitImg = (double)doc.ToUnits(1.0, Cdr.UnitMM); } catch { }
             if (unitImg <= 1e-9) unitImg = 1.0;
             // 以页面左下角为原点换算导出矩形
             double pgL = 0, pgB = 0;
@@ -99,7 +99,7 @@ namespace RenteLor
             // document's own coordinates.
             try
             {
-                dynamic pg = app.ActivePage;
+                dynamic pg = doc.ActivePage;
                 double pgCx = (double)pg.CenterX;
                 double pgCy = (double)pg.CenterY;
                 double pgW = (double)pg.SizeWidth;
@@ -126,12 +126,12 @@ namespace RenteLor
             // If reading the unit fails, priorNm stays at 3, and that is the value restored in the
             // finally block.
             int priorNm = Cdr.UnitMM;
-            try { priorNm = (int)app.Unit; } catch { }
+            try { priorNm = (int)doc.Unit; } catch { }
             // 导出期间临时切换文档单位,结束后复位
             bool done = false;
             try
             {
-              app.Unit = Cdr.UnitMM;
+              doc.Unit = Cdr.UnitMM;
               // There are up to three area attempts: round 0 passes the bottom edge once, and
               // round 1 passes the top edge twice.
               for (int tr = 0; tr < 2 && !done; tr++)
@@ -148,7 +148,7 @@ namespace RenteLor
                         // The temporary rectangle is passed as the export range and is cleared in
                         // finally after every attempt.
                         abr = Cdr.A.CreateRect(cx, imgTop, w, h);
-                        dynamic eb = app.ExportBitmap(path, Cdr.FilterPNG, Cdr.RangeCurrentPage, Cdr.ColorRGB,
+                        dynamic eb = doc.ExportBitmap(path, Cdr.FilterPNG, Cdr.RangeCurrentPage, Cdr.ColorRGB,
                             pw, ph, dpi, dpi, Cdr.AntialiasNormal, false, false, true, false, Cdr.CompressionNone,
                             Cdr.PaletteOptions(), abr);
                         if (eb != null)
@@ -202,7 +202,7 @@ namespace RenteLor
                     // path uses range 2 and the bottom edge.
                     try { abr = Cdr.A.CreateRect(cx, cy, w, h); } catch { }
                     try { if (File.Exists(path)) File.Delete(path); } catch { }
-                    dynamic eb = app.ExportBitmap(path, Cdr.FilterPNG, 2, Cdr.ColorRGB,
+                    dynamic eb = doc.ExportBitmap(path, Cdr.FilterPNG, 2, Cdr.ColorRGB,
                         pw, ph, dpi, dpi, Cdr.AntialiasNormal, false, false, true, false, Cdr.CompressionNone,
                         Cdr.PaletteOptions(), abr);
                     if (eb != null)
@@ -230,7 +230,7 @@ namespace RenteLor
             finally
             {
                 // 无论成功与否都复位文档单位
-                try { app.Unit = priorNm; } catch { }
+                try { doc.Unit = priorNm; } catch { }
             }
             Log.W("aifloat export all paths failed");
             // Errors from the checks above the export propagate directly. Here the stored first

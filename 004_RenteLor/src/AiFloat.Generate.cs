@@ -153,14 +153,14 @@ public static partial class AiFloat {
             // otherwise.
             if (!haveB && !string.IsNullOrEmpty(img2)) {
                 // 图生图且没有预存坐标：最多等 20 秒选区快照，就绪则直接用快照图当 inPng，并用它的坐标锚定。
-                string snapKind = null; double[] snapBb = null;
+                string snapPng = null; double[] snapBb = null;
                 System.Threading.ManualResetEventSlim evt;
                 lock (_snapLock) { evt = _snapEvt; }
                 // Waits up to 20 s only if an event exists; wait errors are ignored and the
                 // snapshot is used only when path, bounds and file are all present.
                 try { if (evt != null) evt.Wait(20000); } catch { }
-                lock (_snapLock) { snapKind = _snapPng; snapBb = _snapBb; }
-                if (!string.IsNullOrEmpty(snapKind) && snapBb != null && File.Exists(snapKind)) { inPng = snapKind; Array.Copy(snapBb, bb, 4); haveB = true; Log.W("aifloat gen real primary=snapshot"); }
+                lock (_snapLock) { snapPng = _snapPng; snapBb = _snapBb; }
+                if (!string.IsNullOrEmpty(snapPng) && snapBb != null && File.Exists(snapPng)) { inPng = snapPng; Array.Copy(snapBb, bb, 4); haveB = true; Log.W("aifloat gen real primary=snapshot"); }
             }
 
             // Plain generation always exports a fresh input even with pre-captured bounds, which

@@ -32,8 +32,8 @@ namespace RenteLor {
                     } catch { }
                     // The box is formatted with Box only when ShapeBox returns true; otherwise
                     // "fail" is logged.
-                    bool oh = ShapeBox(sh, out l, out t, out rt, out bt);
-                    Log.W("aifloat probe #" + i + " '" + nm + "' pos=" + pos + " box=" + (oh?Box(l,t,rt,bt):"fail"));
+                    bool boxed = ShapeBox(sh, out l, out t, out rt, out bt);
+                    Log.W("aifloat probe #" + i + " '" + nm + "' pos=" + pos + " box=" + (boxed?Box(l,t,rt,bt):"fail"));
                 }
             } catch (Exception e) { Log.W("aifloat probe err: " + e.Message); }
         }

@@ -74,9 +74,9 @@ namespace RenteLor
             {
                 dynamic d = doc as dynamic;
                 if (d == null) return v;
-                var _uinch = (double)d.ToUnits(1.0, Cdr.UnitMM);
+                var unitsPerMm = (double)d.ToUnits(1.0, Cdr.UnitMM);
                 // A zero or negative result falls through, and v is returned unchanged.
-                if (_uinch > 1e-9) return v / _uinch;
+                if (unitsPerMm > 1e-9) return v / unitsPerMm;
             }
             catch { }
             return v;

@@ -14,7 +14,7 @@ namespace RenteLor {
             dynamic doc = app.ActiveDocument;
             if (doc == null) throw new Exception("没有打开的文档");
             dynamic sel = SelOrThrow(doc);
-            int lw = 400;
+            int fontSize = 400;
             dynamic dimColor = app.CreateCMYKColor(0, 0, 0, 100);
             int dimCount = 0;
             int selCount = (int)sel.Count;
@@ -36,17 +36,17 @@ namespace RenteLor {
                     // Shapes under 0.01 wide or tall are skipped.
                     if (R - L < 0.01 || T - B < 0.01) continue;
                     // Fallback height if the measuring text fails: 400 × 0.35 = 140.
-                    double fh = lw * 0.35;
+                    double fh = fontSize * 0.35;
                     try {
                         // Temporary text, created only to read its height and then deleted.
-                        dynamic ctl = doc.ActiveLayer.CreateArtisticText(0d, 0d, "Text", 5124, 0, "黑体", (float)lw);
+                        dynamic ctl = doc.ActiveLayer.CreateArtisticText(0d, 0d, "Text", 5124, 0, "黑体", (float)fontSize);
                         fh = (double)ctl.SizeHeight;
                         ctl.Delete();
                     } catch { }
                     // Each side counts separately, so one shape adds up to 2.
-                    try { DimTop(doc, L, T, R, fh, lw, dimColor); dimCount = dimCount + 1; }
+                    try { DimTop(doc, L, T, R, fh, fontSize, dimColor); dimCount = dimCount + 1; }
                     catch (Exception ex) { Log.W("aifloat dim top err " + ex.Message); }
-                    try { DimLeft(doc, L, T, B, fh, lw, dimColor); dimCount = dimCount + 1; }
+                    try { DimLeft(doc, L, T, B, fh, fontSize, dimColor); dimCount = dimCount + 1; }
                     catch (Exception ex) { Log.W("aifloat dim left err " + ex.Message); }
                 }
             } finally {

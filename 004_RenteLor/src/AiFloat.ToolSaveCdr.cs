@@ -34,12 +34,12 @@ namespace RenteLor {
             string dir = EnsureSaveDir();
             string outPath = AppendFileNumber(Path.Combine(dir, name));
 
-            bool grouped = false, cst = false;
+            bool grouped = false, curved = false;
             dynamic opts;
             try {
                 doc.BeginCommandGroup("另存CDR");
                 grouped = true;
-                cst = CurveSelectionTexts(sel);
+                curved = CurveSelectionTexts(sel);
                 opts = drawApp.CreateStructSaveAsOptions();
                 opts.Filter = 1795;
                 opts.Range = 2;
@@ -50,7 +50,7 @@ namespace RenteLor {
                 // the grouped edits even when SaveAsCopy threw.
                 if (grouped) {
                     try { doc.EndCommandGroup(); } catch { }
-                    if (cst) { try { doc.Undo(1); } catch { } }
+                    if (curved) { try { doc.Undo(1); } catch { } }
                 }
             }
 

@@ -55,11 +55,11 @@ namespace RenteLor
             // The result only changes the message wording, because the path is always stored in
             // "copy".
             bool copied = TryCopyPath(pdfPath);
-            var ok = ToolMsg("savepdf", true,
+            var m = ToolMsg("savepdf", true,
                 "已另存 PDF：" + System.IO.Path.GetFileName(pdfPath) + " · 目录 " + dir
                 + (copied ? " · 路径已复制到剪贴板，按 Ctrl+V 粘贴" : " · 点击复制路径"));
-            ok["copy"] = pdfPath;
-            return ok;
+            m["copy"] = pdfPath;
+            return m;
         }
         private static object ToolPeri()
         {
@@ -85,9 +85,9 @@ namespace RenteLor
             // keeps the dot as the separator.
             mm = Math.Round(mm, 1);
             string txt = mm.ToString("0.#", CultureInfo.InvariantCulture);
-            var ok = ToolMsg("peri", true, "周长：" + txt + " mm · 点击复制");
-            ok["copy"] = txt + " mm";
-            return ok;
+            var m = ToolMsg("peri", true, "周长：" + txt + " mm · 点击复制");
+            m["copy"] = txt + " mm";
+            return m;
         }
     }
 }

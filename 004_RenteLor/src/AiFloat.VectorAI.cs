@@ -139,13 +139,13 @@ namespace RenteLor
                 int lc = 0, ln = 0;
                 // Returns null on success and fills in the curve and node counts; bmKeep may be
                 // null if no bitmap was found.
-                string le2 = LocalVectorize(out lc, out ln, bmKeep);
+                string localErr = LocalVectorize(out lc, out ln, bmKeep);
                 // Cleared before posting on both paths, so the panel can start another job once it
                 // receives the message.
                 _genBusy = false;
                 Dictionary<string, object> fm = new Dictionary<string, object>();
                 fm["type"] = "act";
-                if (le2 == null)
+                if (localErr == null)
                 {
                     fm["status"] = "done";
                     fm["msg"] = "AI 矢量失败（" + err + "），已用本机描摹完成，结果在原图下方";
@@ -156,7 +156,7 @@ namespace RenteLor
                 else
                 {
                     fm["status"] = "error";
-                    fm["msg"] = "AI 矢量失败：" + err + "；本机描摹也失败：" + le2;
+                    fm["msg"] = "AI 矢量失败：" + err + "；本机描摹也失败：" + localErr;
                 }
                 PostJson(J.Str(fm));
                 return;

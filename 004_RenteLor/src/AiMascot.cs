@@ -59,7 +59,7 @@ namespace RenteLor
 
         // ----------------------------------------------------------------- 构建
 
-        private static SolidColorBrush B(string hex)
+        private static SolidColorBrush HexBrush(string hex)
         {
             // ColorConverter throws on a string it cannot parse, so only well-formed colour
             // strings may be passed.
@@ -102,7 +102,7 @@ namespace RenteLor
             softRim.Width = 94;
             softRim.Height = 56;
             softRim.CornerRadius = new CornerRadius(28);
-            softRim.BorderBrush = B("#E7EAF0");
+            softRim.BorderBrush = HexBrush("#E7EAF0");
             softRim.BorderThickness = new Thickness(1.6);
             softRim.HorizontalAlignment = HorizontalAlignment.Center;
             softRim.VerticalAlignment = VerticalAlignment.Center;

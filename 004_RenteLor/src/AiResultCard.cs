@@ -194,11 +194,11 @@ namespace RenteLor
         // 放在面板窗口右侧，放不下则放左侧，并保持在屏幕内。
         private static void PlaceNearMain()
         {
-            Window left = AiFloat.PanelWindow;
-            if (_card == null || left == null || !left.IsVisible) { return; }
+            Window panel = AiFloat.PanelWindow;
+            if (_card == null || panel == null || !panel.IsVisible) { return; }
             // The first choice is the panel's right edge, aligned with its top.
-            double x = left.Left + left.Width;
-            double y = left.Top;
+            double x = panel.Left + panel.Width;
+            double y = panel.Top;
             double vL, vT, vR, vB;
             // Uses the viewport AiFloat reports when it returns true, otherwise the whole virtual
             // screen.
@@ -216,7 +216,7 @@ namespace RenteLor
                 // Flips to the left side, overlapping the panel by the shadow margin. Example:
                 // panel Left 1700, Width 200, viewport right 1920 gives x 1900; 1900 + 212 exceeds
                 // 1914, so x becomes 1700 − 212 + 12 = 1500.
-                x = left.Left - CardW + ShadowRight;
+                x = panel.Left - CardW + ShadowRight;
             }
             // Math.Max keeps the upper bound at least as large as the lower one, so on a viewport
             // narrower than the card it pins to the left margin.
