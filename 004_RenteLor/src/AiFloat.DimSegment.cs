@@ -12,8 +12,7 @@ namespace RenteLor
         // 通过 dynamic 调用宿主程序的自动化接口。
         private static void DimSeg(dynamic doc, double x1, double y1, double x2, double y2, dynamic color)
         {
-            dynamic ip = doc.ActiveLayer;
-            dynamic seg = ip.CreateLineSegment(x1, y1, x2, y2);
+            dynamic seg = doc.ActiveLayer.CreateLineSegment(x1, y1, x2, y2);
             // Errors while setting outline or name are swallowed, so the segment stays drawn with
             // whatever defaults the host gives.
             try { seg.Outline.Width = 0.5; seg.Outline.Color = color; } catch { }

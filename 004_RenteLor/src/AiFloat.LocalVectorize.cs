@@ -52,8 +52,7 @@ namespace RenteLor
                     {
                         try
                         {
-                            dynamic keep = bmKeep;
-                            bmProbe = FindBitmapShape(keep);
+                            bmProbe = FindBitmapShape(bmKeep);
                             // Selecting the kept bitmap makes it the current selection, as if it
                             // had been found there.
                             if (bmProbe != null) bmProbe.CreateSelection();

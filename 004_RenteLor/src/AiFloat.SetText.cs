@@ -57,7 +57,7 @@ namespace RenteLor
             PostJson(J.Str(new Dictionary<string, object>
             {
                 {"type","textAck"}, {"ok",ok}, {"path",path ?? ""},
-                {ok?"text":"error", ok?(object)clean:(object)(err??"写入失败")}
+                {ok?"text":"error", ok?clean:(err??"写入失败")}
             }));
         }
 

@@ -108,7 +108,7 @@ namespace RenteLor
                 if (!_active) return;
                 MaybeShow();
                 // 鼠标左键按下时不刷新状态,等松开后下一周期再评估
-                if (((int)GetAsyncKeyState(0x01) & 0x8000) != 0) return;
+                if ((GetAsyncKeyState(0x01) & 0x8000) != 0) return;
                 dynamic doc = null; try { doc = Cdr.A.ActiveDocument; } catch { }
                 if (doc == null) { Reset(); return; }
                 string dk = DocKey(doc);

@@ -72,7 +72,7 @@ namespace RenteLor
         {
             try
             {
-                dynamic d = doc as dynamic;
+                dynamic d = doc;
                 if (d == null) return v;
                 var unitsPerMm = (double)d.ToUnits(1.0, Cdr.UnitMM);
                 // A zero or negative result falls through, and v is returned unchanged.
@@ -89,14 +89,14 @@ namespace RenteLor
                 var a = "";
                 try
                 {
-                    dynamic d = doc as dynamic;
+                    dynamic d = doc;
                     if (d != null) a = (string)d.Name;
                 }
                 catch { }
                 var b = "";
                 try
                 {
-                    dynamic d = doc as dynamic;
+                    dynamic d = doc;
                     if (d != null) b = (string)d.FilePath;
                 }
                 catch { }

@@ -33,10 +33,10 @@ namespace RenteLor
             string stem = "";
             // The name comes from the full path's stem, then from the document name, then from a
             // fixed default, so an unsaved document still gets a file name.
-            try { stem = (string)System.IO.Path.GetFileNameWithoutExtension(Convert.ToString(doc.FullFileName)); } catch { }
+            try { stem = System.IO.Path.GetFileNameWithoutExtension(Convert.ToString(doc.FullFileName)); } catch { }
             if (string.IsNullOrEmpty(stem))
             {
-                try { stem = (string)Convert.ToString(doc.Name); } catch { }
+                try { stem = Convert.ToString(doc.Name); } catch { }
                 stem = System.IO.Path.GetFileNameWithoutExtension(stem);
             }
             if (string.IsNullOrEmpty(stem)) stem = "未命名";

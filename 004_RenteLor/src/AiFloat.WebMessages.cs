@@ -202,21 +202,18 @@ namespace RenteLor
                 }
                 else if (type == "hole" || type == "dim" || type == "savedrc" || type == "savepdf" || type == "peri")
                 {
-                    string act = type;
                     // The tool name is passed on unchanged as the action.
-                    RunToolAsync(act);
+                    RunToolAsync(type);
                 }
                 else if (type == "generate")
                 {
-                    string prompt = J.S(o, "prompt", "");
                     // Plain generation passes no second image, while generateReal passes img2; the
                     // format defaults to png.
-                    StartGenerate(prompt, null, J.S(o, "model", ""), J.S(o, "res", ""), J.S(o, "format", "png"));
+                    StartGenerate(J.S(o, "prompt", ""), null, J.S(o, "model", ""), J.S(o, "res", ""), J.S(o, "format", "png"));
                 }
                 else if (type == "generateReal")
                 {
-                    string prompt = J.S(o, "prompt", "");
-                    StartGenerate(prompt, J.S(o, "img2", ""), J.S(o, "model", ""), J.S(o, "res", ""), J.S(o, "format", "png"));
+                    StartGenerate(J.S(o, "prompt", ""), J.S(o, "img2", ""), J.S(o, "model", ""), J.S(o, "res", ""), J.S(o, "format", "png"));
                 }
                 else if (type == "vector")
                 {
@@ -283,8 +280,7 @@ namespace RenteLor
                     // Runs on a pool thread so the panel stays responsive; on failure, _exportSig
                     // is cleared so the selection can be retried, and an empty dataUrl is posted.
                     Com.Run(() => { ExportSelectionPngEx(png, 2048, true); return null; }, 25000);
-                    string url = MakeDataUrl(png);
-                    PostJson(J.Str(new Dictionary<string, object> { { "type", "ref" }, { "dataUrl", url } }));
+                    PostJson(J.Str(new Dictionary<string, object> { { "type", "ref" }, { "dataUrl", MakeDataUrl(png) } }));
                     Log.W("aifloat ref exported " + (new FileInfo(png).Length / 1024) + "KB");
                     // OCR runs on the same pool thread, after the image has been posted, and only
                     // when the last text count is zero.
