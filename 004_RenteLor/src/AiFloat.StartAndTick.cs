@@ -132,8 +132,8 @@ namespace RenteLor
                 // waiting state, and only forgets the fingerprint so the next selection is treated
                 // as new.
                 if (n <= 0) { if (_refWait) { _sig = null; return; } Reset(); return; }
-                string sig; string state;
-                if (!Signature(sel, n, out sig, out state)) return;
+                string sig; string name;
+                if (!Signature(sel, n, out sig, out name)) return;
                 if (_refWait)
                 {   // 参考图等待态:新选区作为第二参考图
                     _sig = sig;
@@ -161,7 +161,7 @@ namespace RenteLor
                 // is not retried until the selection changes.
                 _sig = sig;
                 ShowPanel(false);
-                PostState(sel, n, state);
+                PostState(sel, n, name);
                 StartExport(sig);
             }
             catch (Exception ex)
