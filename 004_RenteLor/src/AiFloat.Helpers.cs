@@ -1,5 +1,5 @@
 /*
- * The panel's remaining state and helpers: web-retry counters, pin and close from the page, the
+ * The panel's state and helpers: web-retry counters, pin and close from the page, the
  * shared busy/result fields, the second-reference slot, the hotkey window and its user32 calls,
  * the mascot placement, the panel window and viewport for AiResultCard, and the two HTTP helpers
  * the generate, vectorize and OCR workers use. HttpJson returns the response body for every HTTP
