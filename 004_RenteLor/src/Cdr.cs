@@ -298,8 +298,8 @@ namespace RenteLor
             try
             {
                 dynamic area = Cdr.ExportArea(doc, pageWMm, pageHMm);
-                dynamic flt = doc.ExportBitmap(path, Cdr.FilterPNG, Cdr.RangeCurrentPage, 4,
-                    expW, expH, dpi, dpi, 1, false, false, true, false, 0, null, area);
+                dynamic flt = doc.ExportBitmap(path, Cdr.FilterPNG, Cdr.RangeCurrentPage, Cdr.ColorRGB,
+                    expW, expH, dpi, dpi, Cdr.AntialiasNormal, false, false, true, false, Cdr.CompressionNone, null, area);
                 if (flt != null)
                 {
                     try { flt.Finish(); } catch {}

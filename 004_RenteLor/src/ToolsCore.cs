@@ -47,7 +47,7 @@ namespace RenteLor
                 case "inch":return 1;
                 case "pt":  return 14;
                 case "px":  return 5;
-                default:    return 3;
+                default:    return Cdr.UnitMM;
             }
         }
 
@@ -79,7 +79,7 @@ namespace RenteLor
             double h = J.N(a, "height", 0);
             if (w <= 0 || h <= 0) return R.Fail("宽高必须大于 0");
             dynamic doc = Cdr.Doc();
-            doc.Unit = 3;
+            doc.Unit = Cdr.UnitMM;
             dynamic page = doc.ActivePage;
             page.SetSize(w, h);
             return R.Ok("页面尺寸已设为: " + w + "×" + h + " mm",
@@ -89,7 +89,7 @@ namespace RenteLor
         public static Dictionary<string, object> GetDocumentInfo(Dictionary<string, object> a)
         {
             dynamic doc = Cdr.Doc();
-            doc.Unit = 3;
+            doc.Unit = Cdr.UnitMM;
             dynamic page = doc.ActivePage;
             double w = 0, h = 0;
             try { w = (double)page.SizeWidth; h = (double)page.SizeHeight; } catch { }
@@ -143,7 +143,7 @@ namespace RenteLor
             double expH = J.N(a, "expected_height", 0);
             double tol = J.N(a, "tolerance", 0.5);
             dynamic doc = Cdr.Doc();
-            doc.Unit = 3;
+            doc.Unit = Cdr.UnitMM;
             dynamic page = doc.ActivePage;
             double w = (double)page.SizeWidth;
             double h = (double)page.SizeHeight;
@@ -187,11 +187,11 @@ namespace RenteLor
             try
             {
                 dynamic exp = Cdr.ExportArea(doc, wMm, hMm);
-                dynamic eflt = doc.ExportBitmap(path, 802,
-                        1, 4,
-                        pixW, pixH, dpi, dpi, 1,
+                dynamic eflt = doc.ExportBitmap(path, Cdr.FilterPNG,
+                        Cdr.RangeCurrentPage, Cdr.ColorRGB,
+                        pixW, pixH, dpi, dpi, Cdr.AntialiasNormal,
                         false, false, true, false,
-                        0,
+                        Cdr.CompressionNone,
                         Cdr.PaletteOptions(), exp);
                 if (eflt != null) { try { eflt.Finish(); } catch { } }
                 ok = true;
@@ -202,7 +202,7 @@ namespace RenteLor
                 ok = false;
             }
             if (!ok)
-                ExportSimple(doc, path, 802);
+                ExportSimple(doc, path, Cdr.FilterPNG);
 
             long size = Cdr.Verify(path);
             return R.Ok("已生成预览图 " + (size / 1024) + " KB",
@@ -233,11 +233,11 @@ namespace RenteLor
             try
             {
                 dynamic exp = Cdr.ExportArea(doc, wMm, hMm);
-                dynamic eflt = doc.ExportBitmap(path, 802,
-                        1, 4,
-                        pixW, pixH, finalDpi, finalDpi, 1,
+                dynamic eflt = doc.ExportBitmap(path, Cdr.FilterPNG,
+                        Cdr.RangeCurrentPage, Cdr.ColorRGB,
+                        pixW, pixH, finalDpi, finalDpi, Cdr.AntialiasNormal,
                         false, transparentBg, true, false,
-                        0,
+                        Cdr.CompressionNone,
                         Cdr.PaletteOptions(), exp);
                 if (eflt != null) { try { eflt.Finish(); } catch { } }
                 ok = true;
@@ -248,7 +248,7 @@ namespace RenteLor
                 ok = false;
             }
             if (!ok)
-                ExportSimple(doc, path, 802);
+                ExportSimple(doc, path, Cdr.FilterPNG);
 
             long size = Cdr.Verify(path);
             return R.Ok("PNG 已导出: " + path,
@@ -303,7 +303,7 @@ namespace RenteLor
             Cdr.EnsureDir(path);
             dynamic doc = Cdr.Doc();
             Dictionary<string, object> so = Cdr.PrepareExport(doc);
-            doc.Export(path, 1345, 1, Cdr.ExportOptions(), Cdr.PaletteOptions());
+            doc.Export(path, Cdr.FilterSVG, Cdr.RangeCurrentPage, Cdr.ExportOptions(), Cdr.PaletteOptions());
             long size = Cdr.Verify(path);
             return R.Ok("SVG 已导出: " + path,
                     "path", path, "format", "svg",

@@ -336,9 +336,9 @@ namespace RenteLor
                 doc = Cdr.A.ActiveDocument;
                 if (doc == null) return R.Fail("没有打开的文档，先建画板");
             }
-            // 3 sets document units to millimetres for every stage. SetSize and all geometry below
+            // Document units are set to millimetres for every stage. SetSize and all geometry below
             // are in mm.
-            doc.Unit = 3; // mm
+            doc.Unit = Cdr.UnitMM;
             dynamic page = doc.ActivePage;
             try { page.Activate(); } catch { }
             if (stage == "canvas")

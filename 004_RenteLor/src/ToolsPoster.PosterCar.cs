@@ -62,7 +62,7 @@ namespace RenteLor
             // ---- 新建文档 ----
             dynamic cdr = Cdr.App;
             dynamic doc  = cdr.CreateDocument();
-            Cdr.TrySet(() => doc.Unit = 3); // mm
+            Cdr.TrySet(() => doc.Unit = Cdr.UnitMM);
             Cdr.TrySet(() => doc.Resolution = 100);
             dynamic page = doc.ActivePage;
             try { page.Activate(); } catch { }
@@ -223,7 +223,7 @@ namespace RenteLor
                 {
                     // A PNG export failure is only logged. The CDR is already saved, so the call
                     // still reports success.
-                    Cdr.ExportSimple(doc, pngPath, 802);
+                    Cdr.ExportSimple(doc, pngPath, Cdr.FilterPNG);
                     if (File.Exists(pngPath) && new FileInfo(pngPath).Length > 0) pngOut = pngPath;
                 }
                 catch (Exception ex) { Log.W("poster png failed: " + ex.Message); pngOut = ""; }
@@ -241,7 +241,7 @@ namespace RenteLor
                 try
                 {
                     string svgPath = savePath + ".svg";
-                    doc.Export(svgPath, 1345, 1, cdr.CreateStructExportOptions(), cdr.CreateStructPaletteOptions());
+                    doc.Export(svgPath, Cdr.FilterSVG, Cdr.RangeCurrentPage, cdr.CreateStructExportOptions(), cdr.CreateStructPaletteOptions());
                     svgOut = svgPath;
                 } catch { svgOut = ""; }
 
