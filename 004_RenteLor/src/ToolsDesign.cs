@@ -83,7 +83,7 @@ namespace RenteLor
 
         // ---------- 版式几何：classic / split / footer ----------
         // 所有 x 按画板宽 W、y 按高 H 相对化（mm，y 自上而下），任意画板尺寸适配。
-        class G
+        class SignLayout
         {
             public string Style;    // classic / split / footer
             public double W, H;     // 编辑文档宽/高（mm）
@@ -104,10 +104,10 @@ namespace RenteLor
             public double DeptW;    // split：科室框宽（按字号）
         }
 
-        static G Layout(string style, double w, double h, string room, string dept,
+        static SignLayout Layout(string style, double w, double h, string room, string dept,
                         double c, double m, double y, double k, double titleRatio, string font)
         {
-            var g = new G
+            var g = new SignLayout
             {
                 Style = style, W = w, H = h,
                 Floor = FloorOf(room),
@@ -191,7 +191,7 @@ namespace RenteLor
         }
 
         /// <summary>段落文本框：frameH>0 时用固定框高，否则按字号估算框高。返回 shape。</summary>
-        static dynamic T(dynamic layer, string txt, double x, double yTop, double w, double size,
+        static dynamic PlaceText(dynamic layer, string txt, double x, double yTop, double w, double size,
                          int[] color, bool bold, int align, string name, string font, double pageH, double frameH)
         {
             // With no fixed height, the box is 1.55× the font height in mm and at least 4 mm, so a
@@ -204,7 +204,7 @@ namespace RenteLor
         }
 
         // ---------- 绘制 ----------
-        static void DrawBg(dynamic layer, G g, int[] brand)
+        static void DrawBg(dynamic layer, SignLayout g, int[] brand)
         {
             if (g.Style == "footer")
             {
@@ -220,7 +220,7 @@ namespace RenteLor
                 PlaceRect(layer, g.H, R4(0, 0, g.PanelW, g.H), Cream, null, 0, 0, "dsg_panel");
         }
 
-        static void DrawDecor(dynamic layer, G g, int[] brand)
+        static void DrawDecor(dynamic layer, SignLayout g, int[] brand)
         {
             if (g.Style == "classic")
             {
@@ -242,7 +242,7 @@ namespace RenteLor
             }
         }
 
-        static void DrawText(dynamic layer, G g, string room, string dept, int[] brand)
+        static void DrawText(dynamic layer, SignLayout g, string room, string dept, int[] brand)
         {
             string font = g.Font;
             double ph = g.H;
@@ -250,29 +250,29 @@ namespace RenteLor
             if (g.Style == "classic")
             {
                 if (!string.IsNullOrEmpty(dept))
-                    T(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, g.OnBrand, false, 3, "dsg_dept", font, ph, 0);
+                    PlaceText(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, g.OnBrand, false, 3, "dsg_dept", font, ph, 0);
                 if (!string.IsNullOrEmpty(floor))   // 房号不足 3 位数字时 FloorOf 返回 ""，不画楼层
-                    T(layer, floor, g.Badge[0], g.Badge[1] + g.Badge[3] * 0.22, g.Badge[2], g.BadgeSize, brand, true, 3, "dsg_floor", font, ph, 0);
-                T(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, g.OnBrand, true, 3, "dsg_room", font, ph, 0);
-                T(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, g.OnBrand, false, 3, "dsg_kicker", font, ph, 0);
+                    PlaceText(layer, floor, g.Badge[0], g.Badge[1] + g.Badge[3] * 0.22, g.Badge[2], g.BadgeSize, brand, true, 3, "dsg_floor", font, ph, 0);
+                PlaceText(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, g.OnBrand, true, 3, "dsg_room", font, ph, 0);
+                PlaceText(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, g.OnBrand, false, 3, "dsg_kicker", font, ph, 0);
             }
             else if (g.Style == "split")
             {
                 if (!string.IsNullOrEmpty(floor))
-                    T(layer, floor, g.FloorRect[0], g.FloorRect[1], g.FloorRect[2], g.FloorSize, brand, true, 3, "dsg_floor", font, ph, 0);
+                    PlaceText(layer, floor, g.FloorRect[0], g.FloorRect[1], g.FloorRect[2], g.FloorSize, brand, true, 3, "dsg_floor", font, ph, 0);
                 if (!string.IsNullOrEmpty(dept))
-                    T(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, Ink, false, 3, "dsg_dept", font, ph, ph * 0.52);
-                T(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, g.OnBrand, false, 1, "dsg_kicker", font, ph, 0);
-                T(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, g.OnBrand, true, 3, "dsg_room", font, ph, 0);
+                    PlaceText(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, Ink, false, 3, "dsg_dept", font, ph, ph * 0.52);
+                PlaceText(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, g.OnBrand, false, 1, "dsg_kicker", font, ph, 0);
+                PlaceText(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, g.OnBrand, true, 3, "dsg_room", font, ph, 0);
             }
             else
             {
-                T(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, Muted, false, 3, "dsg_kicker", font, ph, 0);
-                T(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, Ink, true, 3, "dsg_room", font, ph, 0);
+                PlaceText(layer, "ROOM · 房间", g.Kicker[0], g.Kicker[1], g.Kicker[2], g.KickerSize, Muted, false, 3, "dsg_kicker", font, ph, 0);
+                PlaceText(layer, room, g.Room[0], g.Room[1], g.Room[2], g.RoomSize, Ink, true, 3, "dsg_room", font, ph, 0);
                 if (!string.IsNullOrEmpty(dept))
-                    T(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, g.OnBrand, false, 1, "dsg_dept", font, ph, 0);
+                    PlaceText(layer, dept, g.Dept[0], g.Dept[1], g.Dept[2], g.DeptSize, g.OnBrand, false, 1, "dsg_dept", font, ph, 0);
                 if (!string.IsNullOrEmpty(floor))
-                    T(layer, floor, g.Badge[0], g.Badge[1] + g.Badge[3] * 0.22, g.Badge[2], g.BadgeSize, brand, true, 3, "dsg_floor", font, ph, 0);
+                    PlaceText(layer, floor, g.Badge[0], g.Badge[1] + g.Badge[3] * 0.22, g.Badge[2], g.BadgeSize, brand, true, 3, "dsg_floor", font, ph, 0);
             }
         }
 
@@ -356,11 +356,11 @@ namespace RenteLor
             }
             // Layout uses the actual page size, not the width and height arguments, so the bg,
             // decor and text stages fit whatever canvas is current.
-            double floatW = (double)page.SizeWidth;    // 页面宽（mm）
-            double floatH = (double)page.SizeHeight;   // 页面高（mm）
+            double pageW = (double)page.SizeWidth;    // 页面宽（mm）
+            double pageH = (double)page.SizeHeight;   // 页面高（mm）
             dynamic layer = page.ActiveLayer;
             int[] brand = new[] { (int)Math.Round(c), (int)Math.Round(m), (int)Math.Round(y), (int)Math.Round(k) };
-            G g = Layout(style, floatW, floatH, room, deptIn, c, m, y, k, titleRatio, font);
+            SignLayout g = Layout(style, pageW, pageH, room, deptIn, c, m, y, k, titleRatio, font);
             if (stage == "bg" || stage == "all") DrawBg(layer, g, brand);
             if (stage == "decor" || stage == "all") DrawDecor(layer, g, brand);
             if (stage == "text" || stage == "all")
