@@ -147,10 +147,10 @@ namespace RenteLor
                 POINT pt = new POINT();
                 bool pressed = false;
                 // The timeout is measured from this moment.
-                DateTime deadline = DateTime.UtcNow;
+                DateTime waitStart = DateTime.UtcNow;
                 while (Active(gen))
                 {
-                    if ((DateTime.UtcNow - deadline).TotalSeconds > timeoutSec)
+                    if ((DateTime.UtcNow - waitStart).TotalSeconds > timeoutSec)
                     {
                         Notify(notify, "cancelled", "超时没有点画布，已取消插入");
                         return;

@@ -40,9 +40,9 @@ namespace RenteLor
                 string exe = self.MainModule.FileName;
                 if (String.IsNullOrEmpty(exe)) return "找不到 CorelDRAW 启动文件，请手动重启";
 
-                string tmp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CDRQuickApp");
-                Directory.CreateDirectory(tmp);
-                string script = Path.Combine(tmp, "hot_restart.ps1");
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CDRQuickApp");
+                Directory.CreateDirectory(dir);
+                string script = Path.Combine(dir, "hot_restart.ps1");
 
                 StringBuilder sb = new StringBuilder();
                 // This first delay gives the method time to return and the caller time to finish

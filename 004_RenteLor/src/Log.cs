@@ -12,7 +12,7 @@ namespace RenteLor
     {
         static readonly object _lock = new object();
         static string _path;
-        public static string Path_
+        public static string FilePath
         {
             get
             {
@@ -40,19 +40,19 @@ namespace RenteLor
                 {
                     try
                     {
-                        var fi = new FileInfo(Path_);
+                        var fi = new FileInfo(FilePath);
                         // Past 4 MB (4,194,304 bytes) the file moves to ".1", replacing any older
                         // one, so at most about 8 MB is kept.
                         if (fi.Exists && fi.Length > 4 * 1024 * 1024)
                         {
-                            if (File.Exists(Path_ + ".1"))
-                                File.Delete(Path_ + ".1");
-                            File.Move(Path_, Path_ + ".1");
+                            if (File.Exists(FilePath + ".1"))
+                                File.Delete(FilePath + ".1");
+                            File.Move(FilePath, FilePath + ".1");
                         }
                     }
                     catch { }
                     // A failed rotation still appends to the current file.
-                    File.AppendAllText(Path_, line, Encoding.UTF8);
+                    File.AppendAllText(FilePath, line, Encoding.UTF8);
                 }
             }
             catch { }

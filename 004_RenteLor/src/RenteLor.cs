@@ -98,21 +98,21 @@ namespace RenteLor
         {
             // The versioned ProgID is tried first, then the unversioned one. When no digits were
             // found, both entries are the same string and it is tried twice.
-            foreach (string pid in new[] { progid, "CorelDRAW.Application" })
+            foreach (string candidate in new[] { progid, "CorelDRAW.Application" })
             {
                 try
                 {
                     Guid clsid;
-                    if (CLSIDFromProgID(pid, out clsid) != 0) continue;
+                    if (CLSIDFromProgID(candidate, out clsid) != 0) continue;
                     object unk;
                     // GetActiveObject returns whichever instance is registered in the Running
                     // Object Table. It is accepted only if its window belongs to one of the listed
                     // CorelDRAW processes.
                     if (GetActiveObject(ref clsid, IntPtr.Zero, out unk) != 0 || unk == null) continue;
                     int got = PidOf(unk);
-                    if (pids.Contains(got)) { Log.W("attach: ROT hit " + pid); return unk; }
+                    if (pids.Contains(got)) { Log.W("attach: ROT hit " + candidate); return unk; }
                 }
-                catch (Exception e) { Log.W("attach: ROT err " + pid + ": " + e.Message); }
+                catch (Exception e) { Log.W("attach: ROT err " + candidate + ": " + e.Message); }
             }
             return null;
         }
