@@ -19,8 +19,8 @@ namespace RenteLor
         {
             if (Cdr.App == null) return R.Fail("CorelDRAW 未连接");
             // Page width is clamped to 80–3000 mm. Height below is clamped to 60–3000 mm.
-            double dw = Math.Max(80, Math.Min(3000, J.N(a, "width", Dw)));
-            double dh = Math.Max(60, Math.Min(3000, J.N(a, "height", Dh)));
+            double dw = Math.Max(80, Math.Min(3000, J.N(a, "width", DesignW)));
+            double dh = Math.Max(60, Math.Min(3000, J.N(a, "height", DesignH)));
             string carImage = J.S(a, "car_image", "");
             // A missing or empty car_image falls back to the bundled asset. The check after this
             // fails only when that asset is also absent.
@@ -82,13 +82,13 @@ namespace RenteLor
             }
 
             // 缩放：设计坐标 → 页面尺寸
-            double sx = dw / Dw, sy = dh / Dh;
+            double sx = dw / DesignW, sy = dh / DesignH;
             // Positions scale x and y separately, but sizes use the smaller factor so text, dots
             // and corner radii keep their proportions on non-matching page shapes.
-            double screen_k = Math.Min(sx, sy);
+            double sizeScale = Math.Min(sx, sy);
             Func<double, double> X = v => v * sx;
             Func<double, double> Y = v => v * sy;
-            Func<double, double> M = v => v * screen_k;
+            Func<double, double> M = v => v * sizeScale;
             // Converts a design ink height to a font point size. The design value is scaled by the
             // smaller page factor, divided by a fixed ratio, then taken from mm to points by
             // 72/25.4, with a 6 pt floor. At 1:1 scale, 18 gives 18 / 0.925 × 2.835 ≈ 55.2 pt.
@@ -132,12 +132,12 @@ namespace RenteLor
                     dynamic kv = Cdr.ArtText(layer, specs[i][0], ptCentered(21.0), scol, FontEn, true);
                     bullets.Add(kv);
                 }
-                double total_bw = 0;
-                foreach (dynamic bk in bullets) { total_bw += (double)bk.SizeWidth; }
+                double totalWidth = 0;
+                foreach (dynamic bk in bullets) { totalWidth += (double)bk.SizeWidth; }
                 // Spreads the spec bullets across 496 design units. The Max keeps a single bullet
                 // from dividing by zero. When the texts are wider than the span, the gap goes
                 // negative and they overlap.
-                double gap = (X(496.0) - total_bw) / Math.Max(1, bullets.Count - 1);
+                double gap = (X(496.0) - totalWidth) / Math.Max(1, bullets.Count - 1);
                 double bx = X(40.0);
                 for (int i = 0; i < specs.Count; i++)
                 {

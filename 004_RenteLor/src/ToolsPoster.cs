@@ -11,7 +11,7 @@ namespace RenteLor
     /// </summary>
     public static partial class ToolsPoster
     {
-        const double Dw = 800.0, Dh = 600.0;
+        const double DesignW = 800.0, DesignH = 600.0;
         const double CarX = 16.0, CarY = 288.0, CarW = 532.0;
         const string FontCn = "Noto Sans SC", FontEn = "Arial";
 
@@ -131,7 +131,7 @@ namespace RenteLor
             // The physical size in millimetres is independent of the fixed 800 by 600 viewBox, so
             // a page with another aspect ratio stretches the drawing unless the caller keeps 4:3.
             sb.Append("width=\"").Append(F(wMm, "0.##")).Append("mm\" height=\"").Append(F(hMm, "0.##"));
-            sb.Append("mm\" viewBox=\"0 0 ").Append(F(Dw, "0.##")).Append(" ").Append(F(Dh, "0.##")).Append("\">");
+            sb.Append("mm\" viewBox=\"0 0 ").Append(F(DesignW, "0.##")).Append(" ").Append(F(DesignH, "0.##")).Append("\">");
             sb.Append(@"
 <defs>
 <linearGradient id=""bg"" x1=""0"" y1=""0"" x2="".3"" y2=""1"">
@@ -160,17 +160,17 @@ namespace RenteLor
  <stop offset="".5"" stop-color=""#37D6C8"" stop-opacity="".55""/>
  <stop offset=""1"" stop-color=""#37D6C8"" stop-opacity=""0""/></linearGradient>
 </defs>");
-            sb.Append("<rect width=\"").Append(F(Dw, "0")).Append("\" height=\"").Append(F(Dh, "0"))
+            sb.Append("<rect width=\"").Append(F(DesignW, "0")).Append("\" height=\"").Append(F(DesignH, "0"))
               .Append("\" fill=\"url(#bg)\"/>");
             var grid = new StringBuilder();
             // Lines run every 20 units, skipping the edges at 0 and 800 or 600, giving 39 vertical
             // and 29 horizontal lines.
-            for (int x = 20; x < (int)Dw; x += 20)
+            for (int x = 20; x < (int)DesignW; x += 20)
                 grid.Append("<line x1=\"").Append(x).Append("\" y1=\"0\" x2=\"")
-                    .Append(x).Append("\" y2=\"").Append(F(Dh, "0")).Append("\"/>");
-            for (int y = 20; y < (int)Dh; y += 20)
+                    .Append(x).Append("\" y2=\"").Append(F(DesignH, "0")).Append("\"/>");
+            for (int y = 20; y < (int)DesignH; y += 20)
                 grid.Append("<line x1=\"0\" y1=\"").Append(y).Append("\" x2=\"")
-                    .Append(F(Dw, "0")).Append("\" y2=\"").Append(y).Append("\"/>");
+                    .Append(F(DesignW, "0")).Append("\" y2=\"").Append(y).Append("\"/>");
             sb.Append("<g stroke=\"#8FC4CF\" stroke-width=\".32\" opacity=\".05\">")
               .Append(grid).Append("</g>");
             sb.Append("<ellipse cx=\"300\" cy=\"330\" rx=\"300\" ry=\"250\" fill=\"url(#tealglow)\"/>");
