@@ -80,8 +80,7 @@ namespace RenteLor
         {
             // The rectangle is given by two corners, bottom-left and top-right, with the same
             // corner radius on all four corners.
-            dynamic s = layer.CreateRectangle(x, yBottom, x + w, yBottom + h, radius, radius, radius, radius);
-            return s;
+            return layer.CreateRectangle(x, yBottom, x + w, yBottom + h, radius, radius, radius, radius);
         }
 
         public static void FillCmyk(dynamic shape, int[] cmyk)

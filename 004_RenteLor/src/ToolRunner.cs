@@ -30,7 +30,7 @@ public static class ToolRunner {
     for (int i = 0; i < 4; i++) {
       try {
         // A null args is replaced with an empty dictionary so tools never receive null.
-        Func<object> inner = () => (object)fn(args ?? new Dictionary<string, object>());
+        Func<object> inner = () => fn(args ?? new Dictionary<string, object>());
         var raw = Com.Run<object>(inner, Bridge.ToolTimeout);
         return raw as Dictionary<string, object> ?? R.Fail("工具返回格式异常");
       } catch (Exception e) {

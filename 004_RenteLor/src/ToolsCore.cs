@@ -334,8 +334,7 @@ namespace RenteLor
             if (!File.Exists(full)) return R.Fail("文件不存在：" + full);
             long size = new FileInfo(full).Length;
             if (size > MaxBytes) return R.Fail("文件过大（上限 12MB）");
-            byte[] b = File.ReadAllBytes(full);
-            string b64 = Convert.ToBase64String(b);
+            string b64 = Convert.ToBase64String(File.ReadAllBytes(full));
             return R.Ok("已读取 " + Path.GetFileName(full),
                     "path", full,
                     "size", size,

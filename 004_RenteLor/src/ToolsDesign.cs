@@ -136,8 +136,7 @@ namespace RenteLor
             }
             else if (style == "split")
             {
-                double panelW = w * 0.34;
-                g.PanelW = panelW;
+                g.PanelW = w * 0.34;
                 g.FloorRect = R4(w * 0.06, h * 0.105, w * 0.22, 0);
                 g.FloorSize = FitPt(g.Floor, w * 0.22, h * 0.13, h * 0.13 / PtMm);
                 g.FloorRule = R4(w * 0.06, h * 0.275, w * 0.22, Math.Max(0.8, h * 0.008));
