@@ -91,11 +91,11 @@ namespace RenteLor
             // Failing to reach the app, the collection, the count or any single document returns
             // false. In that case dirty holds only the documents counted so far.
             dirty = 0;
-            dynamic d = null;
-            try { d = Cdr.App; } catch (Exception e) { Log.W("RESTART CHECK app unavailable: " + e.Message); }
-            if (d == null) return false;
+            dynamic app = null;
+            try { app = Cdr.App; } catch (Exception e) { Log.W("RESTART CHECK app unavailable: " + e.Message); }
+            if (app == null) return false;
             dynamic docs = null;
-            try { docs = d.Documents; } catch (Exception e) { Log.W("RESTART CHECK docs unavailable: " + e.Message); }
+            try { docs = app.Documents; } catch (Exception e) { Log.W("RESTART CHECK docs unavailable: " + e.Message); }
             if (docs == null) return false;
             int count = 0;
             try { count = (int)docs.Count; }
@@ -125,9 +125,9 @@ namespace RenteLor
         /// <summary>Save dirty files through COM before any visible restart becomes destructive.</summary>
         private static void SaveDirtyDocs()
         {
-            dynamic d = null;
-            try { d = Cdr.App; } catch (Exception ex) { Log.W("HOTRESTART app unavailable: " + ex.Message); }
-            SaveDirtyDocs(d);
+            dynamic app = null;
+            try { app = Cdr.App; } catch (Exception ex) { Log.W("HOTRESTART app unavailable: " + ex.Message); }
+            SaveDirtyDocs(app);
         }
 
         /// <summary>
