@@ -22,7 +22,7 @@ namespace CdrQuickApp
     {
         const string Type = "syritiaLocalProjects";
 
-        // 本应用自己的页面源：各部分启动地址的 https 源（本 docker、旧版 HostOlderCopy.cs、清理 docker）。
+        // 本应用自己的页面源：各部分启动地址的 https 源（本 docker、旧版 Host.OldCopy.cs、清理 docker）。
         static readonly string[] TrustedOrigins =
         {
             new Uri(AdvertDocker.Host.StartUrl).GetLeftPart(UriPartial.Authority),
